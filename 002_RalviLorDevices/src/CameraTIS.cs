@@ -9,11 +9,6 @@ using TIS.Imaging.VCDHelpers;
 
 namespace RalviLor.Devices
 {
-    public enum TISControl
-    {
-        Stream, Snap
-    }
-
     public class CameraTIS : ICamera
     {
         VideoMode videoMode;
@@ -82,8 +77,7 @@ namespace RalviLor.Devices
 
             if (dim.Available(VCDIDs.VCDID_Exposure))
             {
-                // The device range is divided by 10000 to give seconds, matching the Exposure
-                // setter, which multiplies by 10000 again.
+                // The device range is in 1/10000 s, so it is divided by 10000 to give seconds.
                 maxexposure = dim.RangeMax(VCDIDs.VCDID_Exposure) / ((double)10000);
                 minexposure = dim.RangeMin(VCDIDs.VCDID_Exposure) / ((double)10000);
             }
@@ -275,8 +269,7 @@ namespace RalviLor.Devices
 
                 if (prop != null)
                 {
-                    // The getter returns the raw property value without dividing by 10000, so its
-                    // units differ from what the setter accepts.
+                    // The absolute value property holds seconds, as the setter writes them.
                     return (double)prop.Value;
                 }
                 else return (double)0;
@@ -298,9 +291,8 @@ namespace RalviLor.Devices
 
                 if (vcdProperty != null)
                 {
-                    // The caller passes seconds; the value is scaled by 10000 before being
-                    // written, as in Launch.
-                    vcdProperty.Value = value * 10000d;
+                    // The caller passes seconds, the unit of the absolute value property.
+                    vcdProperty.Value = value;
                 }
             }
         }

@@ -30,7 +30,7 @@ namespace RalviLor
         public CameraTIS objCamTIS = null;
         public TelescopeControl tc = null;
         private bool timerWorking = false;
-        public Slit slit = null;
+        public Slit.Slit slit = null;
         private bool liveEnabled = false;
 
         /// <summary>

@@ -80,19 +80,6 @@ namespace RalviLor.Devices
         }
     }
 
-    public class ExposurePreset
-    {
-        [System.ComponentModel.Category("Exposure preset")]
-        [System.ComponentModel.DisplayName("Preset name")]
-        public string presetName { get; set; }
-        [System.ComponentModel.Category("Exposure preset")]
-        [System.ComponentModel.DisplayName("Exposure time (s)")]
-        public double exposureTime { get; set; }
-        [System.ComponentModel.Category("Exposure preset")]
-        [System.ComponentModel.DisplayName("Gain")]
-        public int gain { get; set; }
-    }
-
     public interface ICamera
     {
         void Launch(int id);
@@ -170,6 +157,10 @@ namespace RalviLor.Devices
     {
         VM_12bit=0,
         VM_8bit,
-        VM_RGB24bit
+        VM_RGB24bit,
+        // The same modes under the names the cameras and the display use.
+        Y16 = VM_12bit, FPGA = VM_12bit,
+        Y8 = VM_8bit, NOFPGA = VM_8bit, PAL = VM_8bit,
+        RGB24 = VM_RGB24bit, NO_OFFSET = VM_RGB24bit
     }    
 }

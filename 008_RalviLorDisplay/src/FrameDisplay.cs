@@ -11,10 +11,13 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Devices = RalviLor.Devices;
-using Slit = RalviLor.Slit.Slit;
+using HorizontalAlignment = OxyPlot.HorizontalAlignment;
+using TickStyle = OxyPlot.Axes.TickStyle;
 
 namespace RalviLor.Display
 {
+    using Slit = RalviLor.Slit.Slit;
+
     /// <summary>
     /// Wraps an OxyPlot view inside a WinForms panel and draws one guide-camera frame per update,
     /// with the slit, tracking box, stars and a scale bar on top. Image pixels map 1:1 to data
@@ -589,6 +592,11 @@ namespace RalviLor.Display
             if (image == null)
                 return;
             OxyImage picture = image;
+
+            // A Cartesian render fixes the axes' view. The one made before the first image (of an
+            // empty plot) is dropped, so that the first image is fitted by the ranges below.
+            if (currentImage == null)
+                plot.Model.ResetAllAxes();
 
             double imgRatio = (double)image.Width / (double)image.Height;
             double frameRatio = (double)plot.Size.Width / (double)plot.Size.Height;
