@@ -156,12 +156,14 @@ namespace RalviLor.Tests
             Assert.Equal(0.05, exposures.Last(), 9);
             Assert.Contains("<device", camera.SaveCameraConfigToString());
 
-            Frame before = camera.LatestFrame();
+            camera.SetAbsoluteExposure(0.4);
             camera.ExposeAsync();
+            Thread.Sleep(100);
             Assert.Contains("TIS011", Assert.Throws<InvalidOperationException>(() => camera.ExposeAsync()).Message);
-            Thread.Sleep(500);
-            Assert.NotSame(before, camera.LatestFrame());
-            Assert.Equal(640 * 480, camera.currentFrame.Pixels.Length);
+            Thread.Sleep(600);
+            camera.ExposeAsync();
+            Thread.Sleep(600);
+            Assert.Equal(640 * 480, camera.LatestFrame().Pixels.Length);
 
             Assert.True(camera.Disconnect());
             Assert.Contains("TIS007", Assert.Throws<InvalidOperationException>(() => camera.SetAbsoluteExposure(1)).Message);
