@@ -35,7 +35,9 @@ namespace RalviLor.Tests
                 // Whole powers of two, the exponent cut toward zero: 0.1 s gives 2^-3.
                 camera.Exposure = 0.1;
                 Assert.Equal(0.125, camera.Exposure);
+                // The frame in flight may still have the old exposure.
                 Frame frame = camera.LatestFrame;
+                frame = camera.LatestFrame;
                 Assert.Equal(new[] { 640, 480 }, new[] { frame.Width, frame.Height });
                 Assert.Equal(VideoMode.VM_8bit, camera.ColorSystem);
                 Assert.True(frame.Pixels.Max() > 200);

@@ -19,7 +19,9 @@ namespace RalviLor.Tests
             {
                 Assert.True(controller.Camera.isLaunched);
                 Assert.Equal(240, (int)controller.slit.yCenterCoordinate);
+                // The frame in flight may still have the camera's own exposure.
                 Devices.Frame frame = controller.Camera.LatestFrame;
+                frame = controller.Camera.LatestFrame;
                 Assert.NotEmpty(new ImageProcessor(frame.Pixels, frame.Width, frame.Height)
                     .BlobDetectFull(config.StarDetectionThreshold, config.StarDetectionMinimumPixelsPerStar, 65535));
             }
