@@ -193,7 +193,7 @@ namespace Accord.Video.DirectShow
 
         public void DisplayPropertyPage(IntPtr parentWindow)
         {
-            MessageBox.Show("Properties of " + name + " (stand-in): " + VideoResolution.FrameSize.Width + "x" + VideoResolution.FrameSize.Height
+            MessageBox.Show("Properties of " + name + ": " + VideoResolution.FrameSize.Width + "x" + VideoResolution.FrameSize.Height
                 + ", exposure 2^" + exposure + " s (" + exposureFlags + ").", "DirectShow properties");
         }
     }

@@ -350,7 +350,7 @@ namespace TIS.Imaging
 
         public DialogResult ShowDeviceSettingsDialog()
         {
-            return MessageBox.Show("Settings of " + Device + " (stand-in): " + VideoFormat + ", " + frameRate + " fps, exposure "
+            return MessageBox.Show("Settings of " + Device + ": " + VideoFormat + ", " + frameRate + " fps, exposure "
                 + exposure + " s, gain " + gain + ".", "Device settings", MessageBoxButtons.OKCancel);
         }
 

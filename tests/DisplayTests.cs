@@ -27,12 +27,15 @@ namespace RalviLor.Tests
                 .Invoke(view, new object[] { new MouseEventArgs(button, 1, (int)Math.Round(p.X), (int)Math.Round(p.Y), 0) });
         }
 
-        private static void WaitFor(Func<bool> condition)
+        private static void WaitFor(Func<bool> condition, Action retry = null)
         {
             for (int i = 0; i < 200 && !condition(); i++)
             {
                 Application.DoEvents();
                 Thread.Sleep(20);
+                // A frame set while another is being converted is dropped.
+                if (retry != null)
+                    retry();
             }
             Assert.True(condition());
         }
@@ -79,6 +82,17 @@ namespace RalviLor.Tests
             // Twice the cursor's distance from the slit centre, to within a screen pixel.
             Assert.InRange(slit.trackingBoxWidth, 29, 31);
             Assert.InRange(slit.trackingBoxHeight, 19, 21);
+
+            display.SetSlit(new RalviLor.Slit.Slit(10, 10, 20, 12, 4, 4));
+            WaitFor(() => view.Model.Annotations.OfType<PolygonAnnotation>().Any(a => a.Points[0].X == 10), display.RefreshFrame);
+            display.Zoom(100, 300, 50, 150);
+            Assert.Equal(100, x.ActualMinimum, 6);
+            Assert.Equal(300, x.ActualMaximum, 6);
+            display.Zoom(2);
+            Assert.Equal(100, x.ActualMaximum - x.ActualMinimum, 6);
+
+            Bitmap bitmap = new Bitmap(64, 48);
+            WaitFor(() => view.Model.Annotations.OfType<ImageAnnotation>().Single().ImageSource.Width == 64, () => display.SetFrame(bitmap));
         }
 
         [Fact]

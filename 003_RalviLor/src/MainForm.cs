@@ -37,7 +37,7 @@ namespace RalviLor
 
             frameDisplay = new FrameDisplay(framePanel, controller.slit);
             frameDisplay.ArcSecPerPixel = config.ArcSecPerPixel;
-            frameDisplay.MouseMoveEvent += ppv => statusLabel.Text = "x " + ppv.X + ", y " + ppv.Y + ": " + ppv.Value;
+            frameDisplay.MouseMoveEvent += ppv => statusLabel.Text = "x " + ppv.X.ToString("F1") + ", y " + ppv.Y.ToString("F1") + ": " + ppv.Value;
             frameDisplay.DefineSlitEvent += newSlit => controller.slit = newSlit;
             errorPlot = new ErrorPlot(errorPanel);
 

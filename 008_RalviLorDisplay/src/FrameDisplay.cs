@@ -595,7 +595,7 @@ namespace RalviLor.Display
 
             // A Cartesian render fixes the axes' view. The one made before the first image (of an
             // empty plot) is dropped, so that the first image is fitted by the ranges below.
-            if (currentImage == null)
+            if (!plot.Model.Annotations.OfType<ImageAnnotation>().Any())
                 plot.Model.ResetAllAxes();
 
             double imgRatio = (double)image.Width / (double)image.Height;
