@@ -110,6 +110,7 @@ namespace RalviLor.Tests
             {
                 camera.Resolution = format;
                 camera.Shutdown();   // the last frame stays in the sink
+                Assert.Equal(new[] { VideoMode.Y16, VideoMode.Y8, VideoMode.RGB24 }[format], camera.ColorSystem);
                 Frame frame = camera.LatestFrame;
                 using (Bitmap bitmap = camera.LatestBitmap)
                 {

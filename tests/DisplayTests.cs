@@ -150,6 +150,7 @@ namespace RalviLor.Tests
                 Assert.Equal(200, rgb.GetPixel(0, 1).R);
                 Assert.Equal(255, rgb.GetPixel(3, 1).R);
             }
+            Assert.Equal(3, FrameDisplay.OxyImageFromBitmap(new Bitmap(3, 2)).Width);
             Assert.Throws<ArgumentException>(() => FrameDisplay.FromByteArray(4, 2, new byte[7], palette));
             Assert.Throws<ArgumentException>(() => FrameDisplay.FromByteArray(4, 2, new byte[8], new OxyColor[0]));
         }
