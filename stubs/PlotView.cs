@@ -240,6 +240,8 @@ namespace OxyPlot.WindowsForms
             // A frame is drawn many times over (each repaint), so its decoded bitmap is kept.
             if (source != lastImage)
             {
+                if (lastBitmap != null)
+                    lastBitmap.Dispose();
                 lastBitmap = new Bitmap(new MemoryStream(source.GetData()));
                 lastImage = source;
             }

@@ -243,7 +243,7 @@ namespace TIS.Imaging
         private Device device;
         private VideoFormat format;
         private float frameRate;
-        internal volatile bool live;
+        private volatile bool live;
         private Thread liveThread;
         internal double exposure;
         internal bool exposureAuto;
