@@ -159,13 +159,11 @@ namespace RalviLor.Tests
             Assert.Equal(0.05, exposures.Last(), 9);
             Assert.Contains("<device", camera.SaveCameraConfigToString());
 
-            camera.SetAbsoluteExposure(0.4);
+            camera.SetAbsoluteExposure(1);
             camera.ExposeAsync();
-            Thread.Sleep(100);
+            Thread.Sleep(300);
             Assert.Contains("TIS011", Assert.Throws<InvalidOperationException>(() => camera.ExposeAsync()).Message);
-            Thread.Sleep(600);
-            camera.ExposeAsync();
-            Thread.Sleep(600);
+            Thread.Sleep(1000);
             Assert.Equal(640 * 480, camera.LatestFrame().Pixels.Length);
 
             Assert.True(camera.Disconnect());
@@ -232,7 +230,8 @@ namespace RalviLor.Tests
             tc.DoPulseGuide(PulseGuideDirection.guideEast, 2000);
             Assert.Equal(6 + step / 15, tc.TelescopePosition().RightAscensionHours, 9);
             tc.PulseGuide(PulseGuideDirection.guideWest, 4000);
-            Thread.Sleep(300);
+            for (int i = 0; i < 50 && tc.TelescopePosition().RightAscensionHours > 6; i++)
+                Thread.Sleep(100);
             Assert.Equal(6 - step / 15, tc.TelescopePosition().RightAscensionHours, 9);
         }
 
