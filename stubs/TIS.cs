@@ -3,7 +3,6 @@
 // TISCamera call. The settings dialog is a plain message box.
 using System;
 using System.Drawing;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
