@@ -16,6 +16,8 @@ namespace OxyPlot.WindowsForms
         private PlotModel model;
         private readonly PlotController controller = new PlotController();
         private bool rendered;
+        private bool invalidated;
+        private bool updateData;
 
         public PlotView()
         {
@@ -39,12 +41,15 @@ namespace OxyPlot.WindowsForms
         public OxyRect ClientArea { get { return new OxyRect(0, 0, ClientSize.Width, ClientSize.Height); } }
 
         /// <summary>
-        /// Updates the model on the calling thread and repaints on the UI thread.
+        /// Marks the model for an update before it is next drawn, and repaints on the UI thread.
         /// </summary>
         public void InvalidatePlot(bool updateData = true)
         {
             lock (model.SyncRoot)
-                ((IPlotModel)model).Update(updateData);
+            {
+                invalidated = true;
+                this.updateData |= updateData;
+            }
             if (IsHandleCreated)
                 BeginInvoke(new MethodInvoker(Invalidate));
         }
@@ -58,16 +63,30 @@ namespace OxyPlot.WindowsForms
         private void Render(Graphics graphics)
         {
             lock (model.SyncRoot)
+            {
+                UpdateModel();
                 ((IPlotModel)model).Render(new GraphicsRenderContext(graphics), ClientArea);
+            }
             rendered = true;
         }
 
+        private void UpdateModel()
+        {
+            lock (model.SyncRoot)
+            {
+                if (invalidated)
+                    ((IPlotModel)model).Update(updateData);
+                invalidated = updateData = false;
+            }
+        }
+
         /// <summary>
-        /// The axes map screen points to data only once the model has been rendered into a
-        /// rectangle, so a model not yet painted is rendered off screen before mouse input.
+        /// The axes map screen points to data only once the model has been updated and rendered into
+        /// a rectangle, so a model not yet painted is rendered off screen before mouse input.
         /// </summary>
         private ScreenPoint Prepare(MouseEventArgs e)
         {
+            UpdateModel();
             if (!rendered)
                 using (Bitmap bitmap = new Bitmap(Math.Max(1, ClientSize.Width), Math.Max(1, ClientSize.Height)))
                 using (Graphics graphics = Graphics.FromImage(bitmap))

@@ -27,7 +27,7 @@ namespace RalviLor.Tests
                 .Invoke(view, new object[] { new MouseEventArgs(button, 1, (int)Math.Round(p.X), (int)Math.Round(p.Y), 0) });
         }
 
-        private static void WaitFor(Func<bool> condition, Action retry = null)
+        internal static void WaitFor(Func<bool> condition, Action retry = null)
         {
             for (int i = 0; i < 200 && !condition(); i++)
             {
@@ -50,6 +50,7 @@ namespace RalviLor.Tests
             List<PixelPositionValue> moves = new List<PixelPositionValue>();
             display.DefineSlitEvent += s => defined.Add(s);
             display.MouseMoveEvent += p => moves.Add(p);
+            display.ArcSecPerPixel = 1.5;
 
             ushort[] pixels = new ushort[640 * 480];
             pixels[100 * 640 + 200] = 4000;
@@ -90,6 +91,10 @@ namespace RalviLor.Tests
             Assert.Equal(300, x.ActualMaximum, 6);
             display.Zoom(2);
             Assert.Equal(100, x.ActualMaximum - x.ActualMinimum, 6);
+            // The scale bar's label gives its length in arcseconds.
+            PolylineAnnotation bar = view.Model.Annotations.OfType<PolylineAnnotation>().Single();
+            Assert.Equal((bar.Points[1].X - bar.Points[0].X) * 1.5,
+                double.Parse(view.Model.Annotations.OfType<TextAnnotation>().Single().Text.TrimEnd('"')), 1);
 
             Bitmap bitmap = new Bitmap(64, 48);
             WaitFor(() => view.Model.Annotations.OfType<ImageAnnotation>().Single().ImageSource.Width == 64, () => display.SetFrame(bitmap));
@@ -119,15 +124,42 @@ namespace RalviLor.Tests
                 Assert.Equal(2, view.Model.Axes[1].Maximum);
                 Assert.Equal(0, view.Model.Axes[2].Minimum);
 
-                plot.AddErrorPoint(start.AddSeconds(15), 0.5, 0.5);
+                plot.AddErrorPoint(start.AddSeconds(15), 0.5, -3.5);
                 Assert.Equal(5, view.Model.Axes[2].Minimum);
                 Assert.Equal(16, view.Model.Axes[2].Maximum);
+                // Only the newest point is in the slid window.
+                Assert.Equal("RMS (X): 0.500\"", xRms.Text);
+                Assert.Equal(4, view.Model.Axes[1].Maximum);
 
                 ((Button)panel.Controls[2]).PerformClick();
                 Assert.Equal("RMS (X): 0.000\"", xRms.Text);
                 Assert.Empty(((LineSeries)view.Model.Series[0]).Points);
                 plot.AddErrorPoint(start.AddSeconds(100), 1, 1);
                 Assert.Equal(0, ((LineSeries)view.Model.Series[1]).Points.Single().X);
+            }
+        }
+
+        [Fact]
+        public void FramePixelsStaySquareInATallPanelAndAfterAFullZoomOut()
+        {
+            using (Form form = new Form { ClientSize = new Size(560, 490) })
+            {
+                Panel panel = new Panel { Dock = DockStyle.Fill };
+                form.Controls.Add(panel);
+                FrameDisplay display = new FrameDisplay(panel, new RalviLor.Slit.Slit(150, 118, 170, 122, 20, 20));
+                PlotView view = (PlotView)panel.Controls[0];
+                form.Show();
+                Frame frame = new Frame(new ushort[320 * 240], 320, 240);
+                var x = view.Model.Axes[0];
+                WaitFor(() => x.AbsoluteMaximum == 330, () => display.SetFrame(frame, VideoMode.FPGA));
+                view.Refresh();
+                Assert.Equal(Math.Abs(x.Scale), Math.Abs(view.Model.Axes[1].Scale), 6);
+
+                form.ClientSize = new Size(900, 400);
+                WaitFor(() => x.AbsoluteMaximum > 330, () => display.SetFrame(frame, VideoMode.FPGA));
+                display.Zoom(0.01);
+                view.Refresh();
+                Assert.Equal(Math.Abs(x.Scale), Math.Abs(view.Model.Axes[1].Scale), 6);
             }
         }
 

@@ -1,5 +1,11 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using OxyPlot.Annotations;
+using OxyPlot.Series;
+using OxyPlot.WindowsForms;
 using RalviLor.Tools;
 using Xunit;
 
@@ -28,6 +34,40 @@ namespace RalviLor.Tests
             finally
             {
                 controller.Camera.Shutdown();
+            }
+        }
+
+        [Fact]
+        public void LiveViewPlotsTheOffsetOfTheTrackedStarFromTheSlitCentre()
+        {
+            RalviLorConfig config = RalviLorConfig.ReadConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../RalviLorConfig.xml"));
+            Controller controller = new Controller();
+            Program.Setup(controller, config);
+            using (MainForm form = new MainForm(controller, config))
+            {
+                try
+                {
+                    PlotView frameView = (PlotView)form.Controls[0].Controls[0];
+                    LineSeries xErrors = (LineSeries)((PlotView)form.Controls[1].Controls[3]).Model.Series[0];
+                    LineSeries yErrors = (LineSeries)((PlotView)form.Controls[1].Controls[3]).Model.Series[1];
+                    MethodInfo liveTick = typeof(MainForm).GetMethod("LiveTick", BindingFlags.Instance | BindingFlags.NonPublic);
+                    controller.Camera.LatestFrame.ToString();
+                    liveTick.Invoke(form, null);
+                    DisplayTests.WaitFor(() => frameView.Model.Annotations.OfType<EllipseAnnotation>().Any());
+                    // The point is a circled star's offset from the slit centre, in arcseconds.
+                    double x = controller.slit.xCenterCoordinate + xErrors.Points.Single().Y / config.ArcSecPerPixel;
+                    double y = controller.slit.yCenterCoordinate + yErrors.Points.Single().Y / config.ArcSecPerPixel;
+                    Assert.Contains(frameView.Model.Annotations.OfType<EllipseAnnotation>(), e => Math.Abs(e.X - x) < 1e-9 && Math.Abs(e.Y - y) < 1e-9);
+
+                    // No star in the tracking box: no point.
+                    controller.slit = new Slit.Slit(0, 0, 4, 2, 4, 4);
+                    liveTick.Invoke(form, null);
+                    Assert.Single(xErrors.Points);
+                }
+                finally
+                {
+                    controller.Camera.Shutdown();
+                }
             }
         }
 

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Drawing;
 using System.Windows.Forms;
 using RalviLor.Devices;
@@ -61,22 +63,24 @@ namespace RalviLor
         }
 
         /// <summary>
-        /// Shows the latest frame with its stars and plots the guiding error: the centre of mass in
-        /// the tracking box less the slit centre, in arcseconds.
+        /// Shows the latest frame with its stars and plots the guiding error: the centre of the star
+        /// in the tracking box nearest the slit centre, less the slit centre, in arcseconds. A frame
+        /// with no star in the box adds no point.
         /// </summary>
         private void LiveTick()
         {
             Frame frame = controller.Camera.LatestFrame;
             ImageProcessor processor = new ImageProcessor(frame.Pixels, frame.Width, frame.Height);
-            frameDisplay.SetFrame(frame, controller.Camera.ColorSystem,
-                processor.BlobDetectFull(config.StarDetectionThreshold, config.StarDetectionMinimumPixelsPerStar, 65535));
+            List<StarEntry> stars = processor.BlobDetectFull(config.StarDetectionThreshold, config.StarDetectionMinimumPixelsPerStar, 65535);
+            frameDisplay.SetFrame(frame, controller.Camera.ColorSystem, stars);
 
             Slit.Slit slit = controller.slit;
-            int xMin = (int)(slit.xCenterCoordinate - slit.trackingBoxWidth / 2.0);
-            int yMin = (int)(slit.yCenterCoordinate - slit.trackingBoxHeight / 2.0);
-            double[] center = processor.CenterOfMassInRegion(xMin, yMin, xMin + slit.trackingBoxWidth, yMin + slit.trackingBoxHeight, 65535);
-            errorPlot.AddErrorPoint(DateTime.Now, (center[0] - slit.xCenterCoordinate) * config.ArcSecPerPixel,
-                (center[1] - slit.yCenterCoordinate) * config.ArcSecPerPixel);
+            StarEntry star = stars.Where(s => Math.Abs(s.xCoordinate - slit.xCenterCoordinate) <= slit.trackingBoxWidth / 2.0
+                && Math.Abs(s.yCoordinate - slit.yCenterCoordinate) <= slit.trackingBoxHeight / 2.0)
+                .OrderBy(s => Math.Pow(s.xCoordinate - slit.xCenterCoordinate, 2) + Math.Pow(s.yCoordinate - slit.yCenterCoordinate, 2)).FirstOrDefault();
+            if (star != null)
+                errorPlot.AddErrorPoint(DateTime.Now, (star.xCoordinate - slit.xCenterCoordinate) * config.ArcSecPerPixel,
+                    (star.yCoordinate - slit.yCenterCoordinate) * config.ArcSecPerPixel);
         }
 
         protected override void OnFormClosing(FormClosingEventArgs e)

@@ -116,8 +116,9 @@ namespace RalviLor.Display
       yErrorSeries.Points.Add(new DataPoint(sample, yError));
 
       AdjustAxes();
-      // Must follow AdjustAxes: AdjustScale reads the time axis's actual bounds to pick the
-      // visible points.
+      // AdjustScale reads the time axis's actual bounds to pick the visible points, so the bounds
+      // AdjustAxes sets are made actual first.
+      ((IPlotModel)plot.Model).Update(true);
       AdjustScale();
 
       plot.InvalidatePlot(true);

@@ -327,6 +327,8 @@ namespace RalviLor.Display
             plot.Model.PlotType = PlotType.Cartesian;
             plot.Dock = DockStyle.Fill;
             plot.Model.PlotMargins = new OxyThickness(0, 0, 0, 0);
+            // No padding either: SetImage fits the axes to the plot's whole size.
+            plot.Model.Padding = new OxyThickness(0);
 
             var xAxis = new LinearAxis
             {
@@ -545,7 +547,7 @@ namespace RalviLor.Display
                 double scale = plot.Model.Axes[0].Scale;
                 // Scale is screen pixels per data unit, so 15 / scale is 15 screen pixels
                 // expressed in image pixels. The bar ends 15 screen pixels from the right edge and
-                // from the maximum-y edge.
+                // from the maximum-y edge, and is 120 screen pixels long.
                 double pixelTo15sX = xMax - 15 / scale;
                 double pixelTo15sY = yMax - 15 / scale;
                 double fifteenArcSec = 120;
@@ -556,7 +558,7 @@ namespace RalviLor.Display
                 // replaces them.
                 if (scaleAnnotation != null)
                 {
-                    scaleAnnotation.Points[0] = new DataPoint(xMax - fifteenArcSec / scale, pixelTo15sY);
+                    scaleAnnotation.Points[0] = new DataPoint(pixelTo15sX - fifteenArcSec / scale, pixelTo15sY);
                     scaleAnnotation.Points[1] = new DataPoint(pixelTo15sX, pixelTo15sY);
                 }
                 if (scaleTextAnnotation != null)
@@ -564,7 +566,7 @@ namespace RalviLor.Display
                     scaleTextAnnotation.TextHorizontalAlignment = HorizontalAlignment.Left;
                     scaleTextAnnotation.TextVerticalAlignment = VerticalAlignment.Bottom;
                     scaleTextAnnotation.Text = fifteenPixels.ToString("F1") + "\"";
-                    scaleTextAnnotation.TextPosition = new DataPoint(xMax - fifteenArcSec / scale, pixelTo15sY);
+                    scaleTextAnnotation.TextPosition = new DataPoint(pixelTo15sX - fifteenArcSec / scale, pixelTo15sY);
                 }
             }
         }
@@ -605,25 +607,27 @@ namespace RalviLor.Display
             if (frameRatio > imgRatio)
             {
                 // The panel is relatively wider than the image, so y is fitted to the image height
-                // and x is widened to fill the panel, plus 10 units each side. For a 640 x 480
-                // image in a panel with ratio 2, x spans 320 ± 490, which is -170 to 810.
+                // and x is widened to fill the panel, plus 10 units each side (10 / frameRatio for
+                // y, so the scales can stay equal). For a 640 x 480 image in a panel with ratio 2,
+                // x spans 320 ± 490, which is -170 to 810.
                 plot.Model.Axes[0].AbsoluteMinimum = picture.Width / 2.0 - picture.Height * frameRatio / 2 - 10;
                 plot.Model.Axes[0].AbsoluteMaximum = picture.Width / 2.0 + picture.Height * frameRatio / 2 + 10;
-                plot.Model.Axes[1].AbsoluteMinimum = 0;
-                plot.Model.Axes[1].AbsoluteMaximum = picture.Height;
+                plot.Model.Axes[1].AbsoluteMinimum = -10 / frameRatio;
+                plot.Model.Axes[1].AbsoluteMaximum = picture.Height + 10 / frameRatio;
                 plot.Model.Axes[1].Minimum = 0;
                 plot.Model.Axes[1].Maximum = picture.Height;
             }
             else
             {
                 // The panel is relatively taller than the image, so x is fitted to the image width
-                // plus 10 units each side, and y is centred and widened to fill the panel.
+                // plus 10 units each side, and y is centred and widened to fill the panel, plus
+                // 10 / frameRatio each side.
                 plot.Model.Axes[0].AbsoluteMinimum = -10;
                 plot.Model.Axes[0].AbsoluteMaximum = picture.Width + 10;
                 plot.Model.Axes[0].Minimum = -10;
                 plot.Model.Axes[0].Maximum = picture.Width + 10;
-                plot.Model.Axes[1].AbsoluteMinimum = picture.Height / 2.0 - picture.Width / frameRatio / 2;
-                plot.Model.Axes[1].AbsoluteMaximum = picture.Height / 2.0 + picture.Width / frameRatio / 2;
+                plot.Model.Axes[1].AbsoluteMinimum = picture.Height / 2.0 - picture.Width / frameRatio / 2 - 10 / frameRatio;
+                plot.Model.Axes[1].AbsoluteMaximum = picture.Height / 2.0 + picture.Width / frameRatio / 2 + 10 / frameRatio;
             }
             Annotate(image);
 
