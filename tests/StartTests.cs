@@ -51,6 +51,7 @@ namespace RalviLor.Tests
                     LineSeries xErrors = (LineSeries)((PlotView)form.Controls[1].Controls[3]).Model.Series[0];
                     LineSeries yErrors = (LineSeries)((PlotView)form.Controls[1].Controls[3]).Model.Series[1];
                     MethodInfo liveTick = typeof(MainForm).GetMethod("LiveTick", BindingFlags.Instance | BindingFlags.NonPublic);
+                    // The frame in flight may still have the camera's own exposure.
                     controller.Camera.LatestFrame.ToString();
                     liveTick.Invoke(form, null);
                     DisplayTests.WaitFor(() => frameView.Model.Annotations.OfType<EllipseAnnotation>().Any());
