@@ -29,15 +29,34 @@ namespace RalviLor.Tests
 
         internal static void WaitFor(Func<bool> condition, Action retry = null)
         {
-            for (int i = 0; i < 200 && !condition(); i++)
+            for (int i = 0; i < 200 && !Holds(condition); i++)
             {
                 Application.DoEvents();
                 Thread.Sleep(20);
                 // A frame set while another is being converted is dropped.
-                if (retry != null)
+                if (retry != null && i % 10 == 9)
                     retry();
             }
-            Assert.True(condition());
+            Assert.True(Holds(condition));
+        }
+
+        private static bool Holds(Func<bool> condition)
+        {
+            // Frames are converted and annotated on other threads, at times two at once.
+            try
+            {
+                return condition();
+            }
+            catch (InvalidOperationException)
+            {
+                return false;
+            }
+        }
+
+        private static void WaitUntilIdle(FrameDisplay display)
+        {
+            FieldInfo settingFrame = typeof(FrameDisplay).GetField("settingFrame", BindingFlags.Instance | BindingFlags.NonPublic);
+            WaitFor(() => !(bool)settingFrame.GetValue(display));
         }
 
         [Fact]
@@ -56,6 +75,7 @@ namespace RalviLor.Tests
             pixels[100 * 640 + 200] = 4000;
             display.SetFrame(new Frame(pixels, 640, 480), VideoMode.FPGA, new List<Tools.StarEntry> { new Tools.StarEntry(200, 100, 9, 3, 1, 4000) });
             WaitFor(() => view.Model.Annotations.OfType<ImageAnnotation>().Any());
+            WaitUntilIdle(display);
             // The image, the slit, the tracking box, one star, the scale bar and its label.
             Assert.Equal(6, view.Model.Annotations.Count);
             Assert.Single(view.Model.Annotations.OfType<EllipseAnnotation>());
@@ -86,6 +106,7 @@ namespace RalviLor.Tests
 
             display.SetSlit(new RalviLor.Slit.Slit(10, 10, 20, 12, 4, 4));
             WaitFor(() => view.Model.Annotations.OfType<PolygonAnnotation>().Any(a => a.Points[0].X == 10), display.RefreshFrame);
+            WaitUntilIdle(display);
             display.Zoom(100, 300, 50, 150);
             Assert.Equal(100, x.ActualMinimum, 6);
             Assert.Equal(300, x.ActualMaximum, 6);
@@ -97,7 +118,7 @@ namespace RalviLor.Tests
                 double.Parse(view.Model.Annotations.OfType<TextAnnotation>().Single().Text.TrimEnd('"')), 1);
 
             Bitmap bitmap = new Bitmap(64, 48);
-            WaitFor(() => view.Model.Annotations.OfType<ImageAnnotation>().Single().ImageSource.Width == 64, () => display.SetFrame(bitmap));
+            WaitFor(() => view.Model.Annotations.OfType<ImageAnnotation>().Any(a => a.ImageSource.Width == 64), () => display.SetFrame(bitmap));
         }
 
         [Fact]
@@ -151,12 +172,16 @@ namespace RalviLor.Tests
                 form.Show();
                 Frame frame = new Frame(new ushort[320 * 240], 320, 240);
                 var x = view.Model.Axes[0];
-                WaitFor(() => x.AbsoluteMaximum == 330, () => display.SetFrame(frame, VideoMode.FPGA));
+                display.SetFrame(frame, VideoMode.FPGA);
+                WaitFor(() => x.AbsoluteMaximum == 330);
+                WaitUntilIdle(display);
                 view.Refresh();
                 Assert.Equal(Math.Abs(x.Scale), Math.Abs(view.Model.Axes[1].Scale), 6);
 
                 form.ClientSize = new Size(900, 400);
-                WaitFor(() => x.AbsoluteMaximum > 330, () => display.SetFrame(frame, VideoMode.FPGA));
+                display.SetFrame(frame, VideoMode.FPGA);
+                WaitFor(() => x.AbsoluteMaximum > 330);
+                WaitUntilIdle(display);
                 display.Zoom(0.01);
                 view.Refresh();
                 Assert.Equal(Math.Abs(x.Scale), Math.Abs(view.Model.Axes[1].Scale), 6);

@@ -54,11 +54,10 @@ namespace RalviLor.Tests
                     // The frame in flight may still have the camera's own exposure.
                     controller.Camera.LatestFrame.ToString();
                     liveTick.Invoke(form, null);
-                    DisplayTests.WaitFor(() => frameView.Model.Annotations.OfType<EllipseAnnotation>().Any());
                     // The point is a circled star's offset from the slit centre, in arcseconds.
                     double x = controller.slit.xCenterCoordinate + xErrors.Points.Single().Y / config.ArcSecPerPixel;
                     double y = controller.slit.yCenterCoordinate + yErrors.Points.Single().Y / config.ArcSecPerPixel;
-                    Assert.Contains(frameView.Model.Annotations.OfType<EllipseAnnotation>(), e => Math.Abs(e.X - x) < 1e-9 && Math.Abs(e.Y - y) < 1e-9);
+                    DisplayTests.WaitFor(() => frameView.Model.Annotations.OfType<EllipseAnnotation>().Any(e => Math.Abs(e.X - x) < 1e-9 && Math.Abs(e.Y - y) < 1e-9));
 
                     // No star in the tracking box: no point.
                     controller.slit = new Slit.Slit(0, 0, 4, 2, 4, 4);
