@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Windows.Forms;
 using OxyPlot.Annotations;
 using OxyPlot.Series;
 using OxyPlot.WindowsForms;
@@ -13,12 +12,17 @@ namespace RalviLor.Tests
 {
     public class StartTests
     {
+        private static RalviLorConfig ShippedConfig()
+        {
+            return RalviLorConfig.ReadConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../RalviLorConfig.xml"));
+        }
+
         [Theory]
         [InlineData(Driver.DS)]
         [InlineData(Driver.TIS)]
         public void ShippedSettingsLaunchACameraWhoseFramesHaveStars(Driver driver)
         {
-            RalviLorConfig config = RalviLorConfig.ReadConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../RalviLorConfig.xml"));
+            RalviLorConfig config = ShippedConfig();
             Controller controller = new Controller { selectedDriver = driver };
             Program.Setup(controller, config);
             try
@@ -40,7 +44,7 @@ namespace RalviLor.Tests
         [Fact]
         public void LiveViewPlotsTheOffsetOfTheTrackedStarFromTheSlitCentre()
         {
-            RalviLorConfig config = RalviLorConfig.ReadConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../RalviLorConfig.xml"));
+            RalviLorConfig config = ShippedConfig();
             Controller controller = new Controller();
             Program.Setup(controller, config);
             using (MainForm form = new MainForm(controller, config))
@@ -48,8 +52,8 @@ namespace RalviLor.Tests
                 try
                 {
                     PlotView frameView = (PlotView)form.Controls[0].Controls[0];
-                    LineSeries xErrors = (LineSeries)((PlotView)form.Controls[1].Controls[3]).Model.Series[0];
-                    LineSeries yErrors = (LineSeries)((PlotView)form.Controls[1].Controls[3]).Model.Series[1];
+                    PlotView errorView = (PlotView)form.Controls[1].Controls[3];
+                    LineSeries xErrors = (LineSeries)errorView.Model.Series[0], yErrors = (LineSeries)errorView.Model.Series[1];
                     MethodInfo liveTick = typeof(MainForm).GetMethod("LiveTick", BindingFlags.Instance | BindingFlags.NonPublic);
                     // The frame in flight may still have the camera's own exposure.
                     controller.Camera.LatestFrame.ToString();
