@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using RalviLor.Devices;
@@ -110,6 +111,28 @@ namespace RalviLor.Tests
         }
 
         [Fact]
+        public void DecimalPointsParseUnderACommaCulture()
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                EquatorialCoordinates c = new EquatorialCoordinates("05:35:17.3", "-05:23:28.5");
+                Assert.Equal(5 + 35 / 60.0 + 17.3 / 3600, c.RightAscensionHours, 9);
+                Assert.Equal(-(5 + 23 / 60.0 + 28.5 / 3600), c.DeclinationDegrees, 9);
+                double value;
+                Assert.True(EquatorialCoordinates.TryParseRA("12:30:36.5", out value));
+                Assert.True(EquatorialCoordinates.TryParseDEC("10:00:30.5", out value));
+                Assert.Equal(10 + 30.5 / 3600, value, 9);
+                Assert.Equal(-12.575, EquatorialCoordinates.ASASIDToDE("123456-1234.5"), 9);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
         public void AsasIdsGiveCoordinates()
         {
             EquatorialCoordinates c = EquatorialCoordinates.ASASIDToEquatorialCoordinates("123456-1234.5");
@@ -161,7 +184,7 @@ namespace RalviLor.Tests
         }
 
         [Fact]
-        public void BlobDetectJoinsTheArmsOfAU()
+        public void BlobDetectJoinsTheArmsOfAUAndChainsOfJoins()
         {
             ushort[] image = new ushort[5 * 5];
             foreach (int i in new[] { 6, 11, 16, 17, 18, 13, 8 })
@@ -170,6 +193,17 @@ namespace RalviLor.Tests
             Assert.NotEqual(0, labels[6]);
             Assert.All(new[] { 11, 16, 17, 18, 13, 8 }, i => Assert.Equal(labels[6], labels[i]));
             Assert.Equal(0, labels[7]);
+
+            // ...#   One region whose four row labels join one after another.
+            // #.##
+            // ###.
+            int[] region = { 3, 4, 6, 7, 8, 9, 10 };
+            image = new ushort[4 * 3];
+            foreach (int i in region)
+                image[i] = 200;
+            labels = new ImageProcessor(image, 4, 3).BlobDetect();
+            Assert.All(region, i => Assert.Equal(labels[3], labels[i]));
+            Assert.Equal(7, new ImageProcessor(image, 4, 3).BlobDetectFull(100, 0, 65535).Single().pixelCount);
         }
 
         [Fact]

@@ -153,15 +153,18 @@ namespace RalviLor.Tools
         public static RalviLorConfig ReadConfig(string configFile)
         {
             RalviLorConfig config;
+            TextReader reader = null;
             try
             {
                 XmlSerializer serializer = new XmlSerializer(typeof(RalviLorConfig));
-                TextReader reader = new StreamReader(configFile);
+                reader = new StreamReader(configFile);
                 config = (RalviLorConfig)serializer.Deserialize(reader);
                 reader.Close();
             }
             catch
             {
+                if (reader != null)
+                    reader.Close();
                 return null;
             }
             // Elements absent from the file keep their default of zero and are raised to the lower

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 
 namespace RalviLor.Tools
@@ -60,11 +61,13 @@ namespace RalviLor.Tools
 				string format1 = "00.00";
 				string format2 = "00";
 				double dec = Math.Abs(declination);
-				// The parts are built from the absolute value so that floor does not round toward
-				// more negative values. The sign is added back as text.
-				int dd = (int)Math.Floor(dec);
-				int mm = (int)Math.Floor((dec-dd)*60);
-				double ss = (((dec-dd)*60)-mm)*60;
+				// The parts are built from the absolute value, and the sign is added back as text.
+				// They are taken from whole hundredths of a second, so 59.996 s carries into the
+				// minutes.
+				long cs = (long)Math.Floor(dec*360000+0.5);
+				int dd = (int)(cs/360000);
+				int mm = (int)(cs/6000%60);
+				double ss = cs%6000/100.0;
 				if (declination < 0)
 					return "-"+dd.ToString()+":"+mm.ToString(format2)+":"+ss.ToString(format1);
 				return dd.ToString()+":"+mm.ToString(format2)+":"+ss.ToString(format1);
@@ -77,9 +80,11 @@ namespace RalviLor.Tools
 				string format1 = "00.00";
 				string format2 = "00";
 				double ra = rightAscension;
-				int hh = (int)Math.Floor(ra);
-				int mm = (int)Math.Floor((ra-hh)*60);
-				double ss = (((ra-hh)*60)-mm)*60;
+				// Taken from whole hundredths of a second, so 59.996 s carries into the minutes.
+				long cs = (long)Math.Floor(ra*360000+0.5);
+				int hh = (int)Math.Floor(cs/360000.0);
+				int mm = (int)((cs-hh*360000L)/6000);
+				double ss = (cs-hh*360000L)%6000/100.0;
 				return hh.ToString()+":"+mm.ToString(format2)+":"+ss.ToString(format1);
 			}
 		}
@@ -190,9 +195,9 @@ namespace RalviLor.Tools
 				string sHour = splCoords[0];
 				string sMin = splCoords[1];
 				string sSec = splCoords[2];
-				double hour = Convert.ToDouble(sHour);
-				double mins = Convert.ToDouble(sMin);
-				double secs = Convert.ToDouble(sSec);
+				double hour = Convert.ToDouble(sHour, CultureInfo.InvariantCulture);
+				double mins = Convert.ToDouble(sMin, CultureInfo.InvariantCulture);
+				double secs = Convert.ToDouble(sSec, CultureInfo.InvariantCulture);
 				return hour + mins/60.0 + secs/3600.0;
 			} catch {
 				throw new Exception("Error parsing RA");
@@ -209,13 +214,13 @@ namespace RalviLor.Tools
 				string sHour = splCoords[0];
 				string sMin = splCoords[1];
 				string sSec = splCoords[2];
-				double hour = Convert.ToDouble(sHour);
+				double hour = Convert.ToDouble(sHour, CultureInfo.InvariantCulture);
 				if ((hour < 0) || (hour > 23))
 					return false;
-				double mins = Convert.ToDouble(sMin);
+				double mins = Convert.ToDouble(sMin, CultureInfo.InvariantCulture);
 				if ((mins < 0) || (mins > 59))
 					return false;
-				double secs = Convert.ToDouble(sSec);
+				double secs = Convert.ToDouble(sSec, CultureInfo.InvariantCulture);
 				if ((secs < 0) || (secs > 60))
 					return false;
 
@@ -240,9 +245,9 @@ namespace RalviLor.Tools
 				string sDeg = splDCoords[0];
 				string sMin = splDCoords[1];
 				string sSec = splDCoords[2];
-				double deg = Convert.ToDouble(sDeg);
-				double mins = Convert.ToDouble(sMin);
-				double secs = Convert.ToDouble(sSec);
+				double deg = Convert.ToDouble(sDeg, CultureInfo.InvariantCulture);
+				double mins = Convert.ToDouble(sMin, CultureInfo.InvariantCulture);
+				double secs = Convert.ToDouble(sSec, CultureInfo.InvariantCulture);
 				
 				// The sign is read from the text because "-00" parses to 0 and would lose it. For
 				// example, "-00:30:00" gives -0.5, and "-10:30:00" gives -10.5.
@@ -265,13 +270,13 @@ namespace RalviLor.Tools
 				string sDeg = splDCoords[0];
 				string sMin = splDCoords[1];
 				string sSec = splDCoords[2];
-				double deg = Convert.ToDouble(sDeg);
+				double deg = Convert.ToDouble(sDeg, CultureInfo.InvariantCulture);
 				if ((deg<-90) || (deg>90))
 					return false;
-				double mins = Convert.ToDouble(sMin);
+				double mins = Convert.ToDouble(sMin, CultureInfo.InvariantCulture);
 				if ((mins<0) || (mins>59))
 					return false;
-				double secs = Convert.ToDouble(sSec);
+				double secs = Convert.ToDouble(sSec, CultureInfo.InvariantCulture);
 				if ((secs<0) || (secs>60))
 					return false;
 
@@ -321,9 +326,9 @@ namespace RalviLor.Tools
 			// The sign is read at index 6, so this assumes the RA part is exactly six characters
 			// long.
 			if (ASASID[6] == '-')
-				DE = -Convert.ToDouble(DD)-Convert.ToDouble(T)/60.0;
+				DE = -Convert.ToDouble(DD)-Convert.ToDouble(T, CultureInfo.InvariantCulture)/60.0;
 			else
-				DE = Convert.ToDouble(DD)+Convert.ToDouble(T)/60.0;
+				DE = Convert.ToDouble(DD)+Convert.ToDouble(T, CultureInfo.InvariantCulture)/60.0;
 			return DE;
 		}
 

@@ -331,14 +331,7 @@ namespace RalviLor.Tools
 
                             if (result[x - 1] != result[x - _size])
                             {
-                                if (result[x - _size] < result[x - 1])
-                                {
-                                    _indices[w] = _indices[v];
-                                }
-                                else
-                                {
-                                    _indices[v] = _indices[w];
-                                }
+                                JoinLabels(_indices, v, w);
                             }
                         }
                         else if (result[x - 1] != 0)
@@ -359,6 +352,8 @@ namespace RalviLor.Tools
             }
 
 
+            ResolveLabels(_indices);
+
             for (int i = 0; i < imagePixels.Length; i++)
             {
                 if (result[i] > 0)
@@ -371,6 +366,29 @@ namespace RalviLor.Tools
         }
 
     
+
+        /// <summary>
+        /// Joins the regions of two labels: the larger root label is pointed at the smaller one,
+        /// so every entry points at a label no larger than its own.
+        /// </summary>
+        private static void JoinLabels(List<int> indices, int a, int b)
+        {
+            while (indices[a] != a)
+                a = indices[a];
+            while (indices[b] != b)
+                b = indices[b];
+            indices[Math.Max(a, b)] = Math.Min(a, b);
+        }
+
+        /// <summary>
+        /// Points every label at its root label; in rising order each entry's target is already
+        /// resolved.
+        /// </summary>
+        private static void ResolveLabels(List<int> indices)
+        {
+            for (int n = 1; n < indices.Count; n++)
+                indices[n] = indices[indices[n]];
+        }
 
         private int BackgroundEstimate(double tolerance)
         {
@@ -510,16 +528,14 @@ namespace RalviLor.Tools
                             if (_imgOut[x - _size] < _imgOut[x - 1])
                             {
                                 _imgOut[x] = _imgOut[x - _size];
-                                // Points the larger label's entry at the smaller label's entry,
-                                // joining the two blobs; this is a single lookup, not a full root
-                                // search, so chains of merges rely on later entries already
-                                // pointing at a final label.
-                                _indices[_imgOut[x - 1]] = _indices[_imgOut[x - _size]];
+                                // Joins the two blobs by their root labels, so no earlier joining
+                                // is lost.
+                                JoinLabels(_indices, _imgOut[x - 1], _imgOut[x - _size]);
                             }
                             else if (_imgOut[x - 1] < _imgOut[x - _size])
                             {
                                 _imgOut[x] = _imgOut[x - 1];
-                                _indices[_imgOut[x - _size]] = _indices[_imgOut[x - 1]];
+                                JoinLabels(_indices, _imgOut[x - 1], _imgOut[x - _size]);
                             }
                             else
                             {
@@ -542,6 +558,8 @@ namespace RalviLor.Tools
                     }
                 }
             }
+
+            ResolveLabels(_indices);
 
             for (int i = 0; i < imagePixels.Length; i++)
             {
