@@ -62,8 +62,15 @@ namespace ASCOM.DriverAccess
             public double Maximum { get; set; }
         }
 
+        /// <summary>
+        /// One-based, as ASCOM's collections are.
+        /// </summary>
         private class AxisRateList : List<IRate>, IAxisRates
         {
+            IRate IAxisRates.this[int index]
+            {
+                get { return this[index - 1]; }
+            }
         }
 
         /// <summary>
@@ -79,7 +86,13 @@ namespace ASCOM.DriverAccess
         }
 
         public bool Connected { get; set; }
-        public bool Tracking { get; set; }
+        private bool tracking;
+
+        public bool Tracking
+        {
+            get { return tracking; }
+            set { CheckConnected(); tracking = value; }
+        }
         public bool AtPark { get; private set; }
         public double RightAscension { get; private set; }
         public double Declination { get; private set; }

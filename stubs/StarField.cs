@@ -12,7 +12,7 @@ namespace RalviLor.Stubs
     public static class StarField
     {
         // x and y as fractions of the frame, and the peak in full-scale units per second of exposure.
-        private static readonly double[,] Stars = { { 0.52, 0.51, 60 }, { 0.30, 0.35, 30 }, { 0.75, 0.70, 15 }, { 0.18, 0.80, 45 } };
+        private static readonly double[,] Stars = { { 0.52, 0.51, 90 }, { 0.30, 0.35, 45 }, { 0.75, 0.70, 23 }, { 0.18, 0.80, 68 } };
         private const double StarSigma = 2.0;
         private static readonly Random Noise = new Random();
         private static int frameNumber;

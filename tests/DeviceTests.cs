@@ -25,14 +25,16 @@ namespace RalviLor.Tests
             Assert.Equal(2, camera.CamList.Count);
             int frames = 0;
             ds.FrameArrived += args => Interlocked.Increment(ref frames);
-            // No COM here, so the gain range ends in ERR003 once capture has started.
-            Assert.Contains("ERR003", Assert.Throws<NotSupportedException>(() => camera.Launch(0)).Message);
+            camera.Launch(0);
             try
             {
                 Assert.True(camera.isLaunched && camera.isDirectShow);
+                // No COM here, so the filter has no gain control.
+                Assert.True(camera.isExposure);
+                Assert.False(camera.isGain);
                 Assert.Equal(Math.Pow(2, -13), camera.MinExposure);
                 Assert.Equal(0.5, camera.MaxExposure);
-                // Whole powers of two, the exponent cut toward zero: 0.1 s gives 2^-3.
+                // Whole powers of two, the nearest exponent: 0.1 s gives 2^-3.
                 camera.Exposure = 0.1;
                 Assert.Equal(0.125, camera.Exposure);
                 // The frame in flight may still have the old exposure.
@@ -59,6 +61,10 @@ namespace RalviLor.Tests
             Assert.Contains("ASI", asi.CamList[1]);
             asi.Launch(1);
             Assert.False(asi.isExposure || asi.isGain);
+            asi.Shutdown();
+            // The next camera's controls are its own.
+            asi.Launch(0);
+            Assert.True(asi.isExposure);
             asi.Shutdown();
         }
 
@@ -168,13 +174,20 @@ namespace RalviLor.Tests
 
             Assert.True(camera.Disconnect());
             Assert.Contains("TIS007", Assert.Throws<InvalidOperationException>(() => camera.SetAbsoluteExposure(1)).Message);
+
+            // No listener is needed.
+            TISCamera unheard = new TISCamera();
+            Assert.True(unheard.Connect(SavedState()));
+            unheard.SetGain(100);
+            unheard.Disconnect();
         }
 
         [Fact]
-        public void ByteArrayToBitmapFillsRowsPastTheStride()
+        public void ByteArrayToBitmapFillsRowsPastTheStrideInGrays()
         {
             Bitmap bitmap = new TISCamera().ByteArrayToBitmap(new byte[] { 1, 2, 3, 4, 5, 6 }, 3, 2);
             Assert.Equal(new Size(3, 2), bitmap.Size);
+            Assert.Equal(Color.FromArgb(40, 40, 40), bitmap.Palette.Entries[40]);
             System.Drawing.Imaging.BitmapData data = bitmap.LockBits(new Rectangle(0, 0, 3, 2), System.Drawing.Imaging.ImageLockMode.ReadOnly, bitmap.PixelFormat);
             byte[] bytes = new byte[data.Stride * 2];
             System.Runtime.InteropServices.Marshal.Copy(data.Scan0, bytes, 0, bytes.Length);
@@ -214,6 +227,7 @@ namespace RalviLor.Tests
             tc.Disconnect(true);
             Assert.False(tc.IsConnected());
             Assert.False(tc.Tracking);
+            tc.Disconnect(true);
         }
 
         [Fact]

@@ -122,6 +122,22 @@ namespace RalviLor.Tests
         }
 
         [Fact]
+        public void AFrameThatFailsIsLoggedAndAFrameSetDuringAConversionIsDropped()
+        {
+            Panel panel = new Panel { Size = new Size(400, 300) };
+            FrameDisplay display = new FrameDisplay(panel, new RalviLor.Slit.Slit(2, 2, 4, 3, 2, 2));
+            PlotView view = (PlotView)panel.Controls[0];
+            // Too few pixels for the size.
+            display.SetFrame(new Frame(new ushort[10], 8, 4), VideoMode.FPGA);
+            WaitUntilIdle(display);
+
+            display.SetFrame(new Frame(new ushort[640 * 480], 640, 480), VideoMode.FPGA);
+            display.SetFrame(new Frame(new ushort[8 * 4], 8, 4), VideoMode.FPGA);
+            WaitUntilIdle(display);
+            Assert.Equal(640, view.Model.Annotations.OfType<ImageAnnotation>().Single().ImageSource.Width);
+        }
+
+        [Fact]
         public void ErrorPlotShowsRmsAndRangeOfTheVisiblePointsSlidesAndResets()
         {
             using (Form form = new Form())
@@ -196,16 +212,16 @@ namespace RalviLor.Tests
         }
 
         [Fact]
-        public void FromByteArrayPutsRowZeroOnTopAndRejectsBadInput()
+        public void FromByteArrayPutsRowZeroOnTopPadsRowsAndRejectsBadInput()
         {
             OxyColor[] palette = OxyPalettes.Gray(256).Colors.ToArray();
-            OxyImage image = FrameDisplay.FromByteArray(4, 2, new byte[] { 0, 100, 0, 0, 200, 0, 0, 255 }, palette);
+            OxyImage image = FrameDisplay.FromByteArray(3, 2, new byte[] { 0, 100, 0, 200, 0, 255 }, palette);
             using (Bitmap bitmap = new Bitmap(new MemoryStream(image.GetData())))
             using (Bitmap rgb = new Bitmap(bitmap))
             {
                 Assert.Equal(100, rgb.GetPixel(1, 0).R);
                 Assert.Equal(200, rgb.GetPixel(0, 1).R);
-                Assert.Equal(255, rgb.GetPixel(3, 1).R);
+                Assert.Equal(255, rgb.GetPixel(2, 1).R);
             }
             Assert.Equal(3, FrameDisplay.OxyImageFromBitmap(new Bitmap(3, 2)).Width);
             Assert.Throws<ArgumentException>(() => FrameDisplay.FromByteArray(4, 2, new byte[7], palette));

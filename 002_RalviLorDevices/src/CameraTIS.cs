@@ -91,9 +91,8 @@ namespace RalviLor.Devices
             // and the sink is handed to the control.
             UpdateColorSystem();
             ic.OverlayBitmapPosition = PathPositions.None;
-            // This sets the running mode on the sink the control currently holds; the new sink is
-            // attached only afterwards.
-            ic.Sink.SinkModeRunning = true;
+            // The running mode is set on the new sink, which is attached below.
+            sink.SinkModeRunning = true;
             ic.LiveCaptureContinuous = false;
             // Disable image display, since the sink is in snap mode. This prevents display accesses from interferring at the device.
             ic.LiveDisplay = false;
@@ -189,7 +188,7 @@ namespace RalviLor.Devices
 
         public bool LoadConfig(string filename)
         {
-            // If loading fails, the method returns while live capture is still stopped.
+            // Live capture is started again whether or not loading succeeds.
             ic.LiveStop();
             try
             {
@@ -198,6 +197,7 @@ namespace RalviLor.Devices
             catch (Exception ErrorMsg)
             {
                 Logger.WriteLine(@"Camera/TIS", ErrorMsg.ToString());
+                ic.LiveStart();
                 return false;
             }
 

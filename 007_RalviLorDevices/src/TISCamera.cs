@@ -50,8 +50,7 @@ namespace RalviLor.Devices
         public delegate void ExposureGainModified(double exposure, int gain);
         TIS.Imaging.FrameHandlerSink sink;
         /// <summary>
-        /// Raised directly with no null check, so Connect, Configure, SetGain and
-        /// SetAbsoluteExposure throw if no listener is attached.
+        /// Raised by Connect, Configure, SetGain and SetAbsoluteExposure when a listener is attached.
         /// </summary>
         public event ExposureGainModified ExposureGainChanged;
         private bool isExposing = false;
@@ -180,8 +179,8 @@ namespace RalviLor.Devices
             // Disable the overlay bitmap.
             ic.OverlayBitmapPosition = TIS.Imaging.PathPositions.None;
 
-            // This is set on the sink that is currently attached, before the new sink replaces it.
-            ic.Sink.SinkModeRunning = true; // set sink to running, otherwise a LiveStop() will stop the sink!
+            // This is set on the new sink, before it is attached.
+            sink.SinkModeRunning = true; // set sink to running, otherwise a LiveStop() will stop the sink!
             ic.LiveCaptureContinuous = false; // snapimage only1
             ic.LiveDisplay = false;
             ic.Sink = sink;
@@ -190,7 +189,8 @@ namespace RalviLor.Devices
             ic.LiveStart();
             isConnected = true;
             // Listeners learn the actual exposure and gain after the device state is loaded.
-            ExposureGainChanged(GetAbsoluteExposure(), GetGain());
+            if (ExposureGainChanged != null)
+                ExposureGainChanged(GetAbsoluteExposure(), GetGain());
             return true;
         }
 
@@ -270,13 +270,14 @@ namespace RalviLor.Devices
             // Disable the overlay bitmap.
             ic.OverlayBitmapPosition = TIS.Imaging.PathPositions.None;
 
-            ic.Sink.SinkModeRunning = true; // set sink to running, otherwise a LiveStop() will stop the sink!
+            sink.SinkModeRunning = true; // set sink to running, otherwise a LiveStop() will stop the sink!
             ic.LiveCaptureContinuous = false; // snapimage only1
             ic.LiveDisplay = false;
             ic.Sink = sink;
             ic.LiveStart();
             isConnected = true;
-            ExposureGainChanged(GetAbsoluteExposure(), GetGain());
+            if (ExposureGainChanged != null)
+                ExposureGainChanged(GetAbsoluteExposure(), GetGain());
         }
 
         /// <summary>
@@ -319,7 +320,8 @@ namespace RalviLor.Devices
                 Logger.WriteLine("TIS", "Manual brightness not supported");
             }
             // Listeners are notified even when gain is unsupported and nothing changed.
-            ExposureGainChanged(GetAbsoluteExposure(), GetGain());
+            if (ExposureGainChanged != null)
+                ExposureGainChanged(GetAbsoluteExposure(), GetGain());
         }
 
         /// <summary>
@@ -366,7 +368,8 @@ namespace RalviLor.Devices
             {
                 throw new InvalidOperationException("[TIS007] Camera not connected.");
             }
-            ExposureGainChanged(GetAbsoluteExposure(), GetGain());
+            if (ExposureGainChanged != null)
+                ExposureGainChanged(GetAbsoluteExposure(), GetGain());
         }
 
         /// <summary>
@@ -468,11 +471,11 @@ namespace RalviLor.Devices
             {
                 throw new InvalidOperationException("[TIS011] Exposure already in progress.");
             }
-            // isExposing is set inside the task, so two calls made close together can both pass
-            // the check above.
+            // isExposing is set before the task starts, so a second call made at once fails the
+            // check above.
+            isExposing = true;
             Action exposeSnap = delegate
             {
-                isExposing = true;                
                 // The timeout is in milliseconds: the exposure rounded up, plus one second of
                 // margin. Example: 0.25 s gives 250 + 1000 = 1250 ms.
                 ic.MemorySnapImage(( int)(Math.Ceiling(GetAbsoluteExposure() * 1000.0) + 1000.0));
@@ -588,9 +591,12 @@ namespace RalviLor.Devices
         /// <returns></returns>
         public Bitmap ByteArrayToBitmap(byte[] byteArray, int bitmapWidth, int bitmapHeight)
         {
-            // The palette is left as is, so the bitmap shows correct grays only if the default
-            // palette happens to be grayscale.
+            // The palette is set to 256 grays, so byte n shows as gray level n.
             var bitmap = new Bitmap(bitmapWidth, bitmapHeight, System.Drawing.Imaging.PixelFormat.Format8bppIndexed);
+            System.Drawing.Imaging.ColorPalette palette = bitmap.Palette;
+            for (int n = 0; n < 256; n++)
+                palette.Entries[n] = Color.FromArgb(n, n, n);
+            bitmap.Palette = palette;
 
             System.Drawing.Imaging.BitmapData srcData = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height), System.Drawing.Imaging.ImageLockMode.WriteOnly, bitmap.PixelFormat);
 

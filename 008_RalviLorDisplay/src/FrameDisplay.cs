@@ -108,10 +108,15 @@ namespace RalviLor.Display
         {
             if (frame == null)
                 return;
-            // A frame that arrives while a conversion is running is dropped, not queued.
-            if (settingFrame)
+            // A frame that arrives while a conversion is running is dropped, not queued. The flag
+            // is checked and set under the lock, so only one conversion runs at a time.
+            lock (syncObject)
             {
-                return;
+                if (settingFrame)
+                {
+                    return;
+                }
+                settingFrame = true;
             }
 
             // The conversion runs on a thread-pool task, so this call returns before the image is
@@ -121,7 +126,8 @@ namespace RalviLor.Display
                 {
                     // The continuation runs only on fault, so Exception is never null here.
                     // Returning true marks every inner exception as handled, so the failure is
-                    // logged and nothing is rethrown.
+                    // logged and nothing is rethrown; the next frame is shown again.
+                    settingFrame = false;
                     AggregateException flatten = tsk.Exception.Flatten();
                     flatten.Handle(ex =>
                     {
@@ -164,8 +170,8 @@ namespace RalviLor.Display
             }
             currentImage = frame;
 
-            // Reset only on normal completion. If a step above throws, the flag stays true and
-            // later SetFrame calls return early.
+            // Reset here on normal completion; if a step above throws, SetFrame's fault handler
+            // resets it.
             settingFrame = false;
         }
 
@@ -273,10 +279,12 @@ namespace RalviLor.Display
 
             var ms = new MemoryStream();
             var w = new BinaryWriter(ms);
+            // BMP rows are padded to a multiple of 4 bytes.
+            int stride = (width + 3) / 4 * 4;
             // 14-byte file header plus 40-byte BITMAPINFOHEADER plus 4 bytes per palette entry.
             // For a 256-colour palette that is 54 + 1024 = 1078 bytes.
             int dataOffset = (14 + 40) + 4 * palette.Length;
-            int fileSize = dataOffset + indexedPixelData.Length;
+            int fileSize = dataOffset + stride * height;
             w.Write((byte)'B');
             w.Write((byte)'M');
             w.Write((uint)fileSize);
@@ -286,7 +294,7 @@ namespace RalviLor.Display
 
             // The height is written as positive, so the data is read bottom-up and row 0 ends up
             // as the bottom row of the bitmap.
-            WriteBitmapInfoHeader(w, width, height, 8, indexedPixelData.Length, dpi, palette.Length);
+            WriteBitmapInfoHeader(w, width, height, 8, stride * height, dpi, palette.Length);
 
             // BMP palette entries are stored as blue, green, red, then a reserved byte, so the
             // order here must not change.
@@ -298,7 +306,11 @@ namespace RalviLor.Display
                 w.Write(color.R);
                 w.Write(color.A);
             }
-            w.Write(indexedPixelData.ToArray()); // write the palette indices
+            for (int row = 0; row < height; row++) // write the palette indices
+            {
+                w.Write(indexedPixelData, row * width, width);
+                w.Write(new byte[stride - width]);
+            }
             Bitmap bmp = new Bitmap(ms);
             // Rotate180FlipX is the same as a vertical flip. It undoes the bottom-up storage so
             // that row 0 of the frame becomes the top row again.
@@ -307,6 +319,7 @@ namespace RalviLor.Display
             // The flipped bitmap is encoded again so that OxyImage gets the corrected orientation
             // as BMP bytes.
             bmp.Save(output, System.Drawing.Imaging.ImageFormat.Bmp);
+            bmp.Dispose();
             return new OxyImage(output.ToArray());
         }
 
@@ -595,41 +608,46 @@ namespace RalviLor.Display
                 return;
             OxyImage picture = image;
 
-            // A Cartesian render fixes the axes' view. The one made before the first image (of an
-            // empty plot) is dropped, so that the first image is fitted by the ranges below.
-            if (!plot.Model.Annotations.OfType<ImageAnnotation>().Any())
-                plot.Model.ResetAllAxes();
-
-            double imgRatio = (double)image.Width / (double)image.Height;
-            double frameRatio = (double)plot.Size.Width / (double)plot.Size.Height;
-
-
-            if (frameRatio > imgRatio)
+            // The axes and annotations are changed under the model's lock, so a render or mouse
+            // event on the UI thread never sees them half changed.
+            lock (plot.Model.SyncRoot)
             {
-                // The panel is relatively wider than the image, so y is fitted to the image height
-                // and x is widened to fill the panel, plus 10 units each side (10 / frameRatio for
-                // y, so the scales can stay equal). For a 640 x 480 image in a panel with ratio 2,
-                // x spans 320 ± 490, which is -170 to 810.
-                plot.Model.Axes[0].AbsoluteMinimum = picture.Width / 2.0 - picture.Height * frameRatio / 2 - 10;
-                plot.Model.Axes[0].AbsoluteMaximum = picture.Width / 2.0 + picture.Height * frameRatio / 2 + 10;
-                plot.Model.Axes[1].AbsoluteMinimum = -10 / frameRatio;
-                plot.Model.Axes[1].AbsoluteMaximum = picture.Height + 10 / frameRatio;
-                plot.Model.Axes[1].Minimum = 0;
-                plot.Model.Axes[1].Maximum = picture.Height;
+                // A Cartesian render fixes the axes' view. The one made before the first image (of an
+                // empty plot) is dropped, so that the first image is fitted by the ranges below.
+                if (!plot.Model.Annotations.OfType<ImageAnnotation>().Any())
+                    plot.Model.ResetAllAxes();
+
+                double imgRatio = (double)image.Width / (double)image.Height;
+                double frameRatio = (double)plot.Size.Width / (double)plot.Size.Height;
+
+
+                if (frameRatio > imgRatio)
+                {
+                    // The panel is relatively wider than the image, so y is fitted to the image height
+                    // and x is widened to fill the panel, plus 10 units each side (10 / frameRatio for
+                    // y, so the scales can stay equal). For a 640 x 480 image in a panel with ratio 2,
+                    // x spans 320 ± 490, which is -170 to 810.
+                    plot.Model.Axes[0].AbsoluteMinimum = picture.Width / 2.0 - picture.Height * frameRatio / 2 - 10;
+                    plot.Model.Axes[0].AbsoluteMaximum = picture.Width / 2.0 + picture.Height * frameRatio / 2 + 10;
+                    plot.Model.Axes[1].AbsoluteMinimum = -10 / frameRatio;
+                    plot.Model.Axes[1].AbsoluteMaximum = picture.Height + 10 / frameRatio;
+                    plot.Model.Axes[1].Minimum = 0;
+                    plot.Model.Axes[1].Maximum = picture.Height;
+                }
+                else
+                {
+                    // The panel is relatively taller than the image, so x is fitted to the image width
+                    // plus 10 units each side, and y is centred and widened to fill the panel, plus
+                    // 10 / frameRatio each side.
+                    plot.Model.Axes[0].AbsoluteMinimum = -10;
+                    plot.Model.Axes[0].AbsoluteMaximum = picture.Width + 10;
+                    plot.Model.Axes[0].Minimum = -10;
+                    plot.Model.Axes[0].Maximum = picture.Width + 10;
+                    plot.Model.Axes[1].AbsoluteMinimum = picture.Height / 2.0 - picture.Width / frameRatio / 2 - 10 / frameRatio;
+                    plot.Model.Axes[1].AbsoluteMaximum = picture.Height / 2.0 + picture.Width / frameRatio / 2 + 10 / frameRatio;
+                }
+                Annotate(image);
             }
-            else
-            {
-                // The panel is relatively taller than the image, so x is fitted to the image width
-                // plus 10 units each side, and y is centred and widened to fill the panel, plus
-                // 10 / frameRatio each side.
-                plot.Model.Axes[0].AbsoluteMinimum = -10;
-                plot.Model.Axes[0].AbsoluteMaximum = picture.Width + 10;
-                plot.Model.Axes[0].Minimum = -10;
-                plot.Model.Axes[0].Maximum = picture.Width + 10;
-                plot.Model.Axes[1].AbsoluteMinimum = picture.Height / 2.0 - picture.Width / frameRatio / 2 - 10 / frameRatio;
-                plot.Model.Axes[1].AbsoluteMaximum = picture.Height / 2.0 + picture.Width / frameRatio / 2 + 10 / frameRatio;
-            }
-            Annotate(image);
 
             plot.Model.InvalidatePlot(true);
         }

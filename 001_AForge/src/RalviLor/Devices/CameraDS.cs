@@ -102,6 +102,8 @@ namespace RalviLor.Devices
                 }
 
             islaunched = true;
+            isexposure = true;
+            isgain = true;
             Logger.WriteLine("Camera/DS", "Selected device: " + camlist[id]);
 
             // band aid 
@@ -123,8 +125,16 @@ namespace RalviLor.Devices
                 else
                     Logger.WriteLine("Camera/DS", "Exposure time range: " + emin.ToString() + " to " + emax.ToString() + " seconds");
 
-                GetGainRange(out gmin, out gmax);
-                // A 0..0 gain range is taken to mean gain control is unsupported.
+                try
+                {
+                    GetGainRange(out gmin, out gmax);
+                }
+                catch (NotSupportedException)
+                {
+                    gmin = gmax = 0;
+                }
+                // A 0..0 gain range, or a filter without gain control, is taken to mean gain
+                // control is unsupported.
                 if (gmin == 0 && gmax == 0)
                 {
                     isgain = false;
@@ -315,7 +325,7 @@ namespace RalviLor.Devices
                 if (value == -1)
                     cam.SetCameraProperty(CameraControlProperty.Exposure, 1, CameraControlFlags.Auto);
                 else
-                    cam.SetCameraProperty(CameraControlProperty.Exposure, (int)Math.Log(value, 2), CameraControlFlags.Manual);
+                    cam.SetCameraProperty(CameraControlProperty.Exposure, (int)Math.Round(Math.Log(value, 2)), CameraControlFlags.Manual);
             }
         }
 
@@ -336,7 +346,7 @@ namespace RalviLor.Devices
             left = Math.Pow(2, result); right = Math.Pow(2, res);
         }
 
-        private System.Drawing.Bitmap currentBMP = null;
+        private volatile System.Drawing.Bitmap currentBMP = null;
         /// <summary>
         /// Gets the latest Bitmap got from the camera.
         /// </summary>

@@ -16,8 +16,8 @@ namespace RalviLor.Devices
 	public  class TelescopeControl
 	{
 		/// <summary>
-		/// Null until Connect creates a driver object. Disconnect disposes it but leaves the
-		/// reference set.
+		/// Null until Connect creates a driver object. Disconnect disposes it and sets it back to
+		/// null.
 		/// </summary>
 		private Telescope T;
 		/// <summary>
@@ -115,8 +115,10 @@ namespace RalviLor.Devices
 			// Connect to the given driver
 			Logger.WriteLine("SCOPE", "Attemting to connect to " + telescopeID);
 
-			// Any exception from creating the driver or setting Connected is logged and reported
-			// as a failure. T may then hold an unconnected driver.
+			// A driver from an earlier call is released first. Any exception from creating the
+			// driver or setting Connected is logged and reported as a failure. T may then hold an
+			// unconnected driver.
+			Disconnect(false);
 			try
 			{
 				// Create new telescope driver object
@@ -150,16 +152,17 @@ namespace RalviLor.Devices
 		public void Disconnect(bool stopTracking = true)
 		{
 			// Tracking must be cleared before Connected, because the driver refuses commands once
-			// it is disconnected.
+			// it is disconnected; a driver left unconnected by Connect is only released.
 			if (T != null)
 			{
 				// Disconnect from the driver, it can now be used by other programs
-				if (stopTracking) 
+				if (stopTracking && T.Connected) 
 					T.Tracking = false;               
 				
 				T.Connected = false;
 
 				T.Dispose();  // Release com object
+				T = null;
 
 				Logger.WriteLine("SCOPE", "Disconnected");
 			}
@@ -378,8 +381,9 @@ namespace RalviLor.Devices
 
 
 
-			var minimum = T.AxisRates(TelescopeAxes.axisPrimary)[0].Minimum.ToString();
-			var maximum = T.AxisRates(TelescopeAxes.axisPrimary)[0].Maximum.ToString();
+			// The axis rate collection is one-based.
+			var minimum = T.AxisRates(TelescopeAxes.axisPrimary)[1].Minimum.ToString();
+			var maximum = T.AxisRates(TelescopeAxes.axisPrimary)[1].Maximum.ToString();
 
 			foreach (var rates in T.AxisRates(TelescopeAxes.axisPrimary))
 			{
@@ -403,8 +407,8 @@ namespace RalviLor.Devices
 		/// <param name="DEC">dec coordinate to slew to string format shuuld follow DECDMS 011d13m12s</param>
 		public void SlewJNow(string RA, string DEC)
 		{
-			// Every failure, including a malformed string or a missing driver, is only logged. The
-			// caller gets no error.
+			// Every failure, including a malformed string or a missing driver, is logged and passed
+			// on to the caller. Errors of the slew itself, on its task, are only logged.
 			try
 			{
 			   var eq = new EquatorialCoordinates(RA, DEC);
@@ -421,6 +425,7 @@ namespace RalviLor.Devices
 			catch(Exception ex)
 			{
 				Logger.WriteLine("SCOPE", ex.ToString());
+				throw;
 			}
 		}
 
