@@ -131,8 +131,12 @@ namespace RalviLor.Tests
             display.SetFrame(new Frame(new ushort[10], 8, 4), VideoMode.FPGA);
             WaitUntilIdle(display);
 
-            display.SetFrame(new Frame(new ushort[640 * 480], 640, 480), VideoMode.FPGA);
-            display.SetFrame(new Frame(new ushort[8 * 4], 8, 4), VideoMode.FPGA);
+            // The model's lock holds the first conversion, so the second frame comes while it runs.
+            lock (view.Model.SyncRoot)
+            {
+                display.SetFrame(new Frame(new ushort[640 * 480], 640, 480), VideoMode.FPGA);
+                display.SetFrame(new Frame(new ushort[8 * 4], 8, 4), VideoMode.FPGA);
+            }
             WaitUntilIdle(display);
             Assert.Equal(640, view.Model.Annotations.OfType<ImageAnnotation>().Single().ImageSource.Width);
         }

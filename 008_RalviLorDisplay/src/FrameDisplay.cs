@@ -139,7 +139,6 @@ namespace RalviLor.Display
 
         private void DoSetFrame(Devices.Frame frame, Devices.VideoMode videoMode, List<StarEntry> starList = null)
         {
-            settingFrame = true;
             // This is replaced even with null. RefreshFrame passes null, so the star circles
             // disappear on the next refresh.
             StarList = starList;

@@ -83,8 +83,9 @@ namespace RalviLor.Tools
 				// Taken from whole hundredths of a second, so 59.996 s carries into the minutes.
 				long cs = (long)Math.Floor(ra*360000+0.5);
 				int hh = (int)Math.Floor(cs/360000.0);
-				int mm = (int)((cs-hh*360000L)/6000);
-				double ss = (cs-hh*360000L)%6000/100.0;
+				long rest = cs-hh*360000L;
+				int mm = (int)(rest/6000);
+				double ss = rest%6000/100.0;
 				return hh.ToString()+":"+mm.ToString(format2)+":"+ss.ToString(format1);
 			}
 		}
