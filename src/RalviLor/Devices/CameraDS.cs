@@ -338,12 +338,12 @@ namespace RalviLor.Devices
         {
             int _, STEP;
             CameraControlFlags __;
-            Int32 res;
-            int result;
-            cam.GetCameraPropertyRange(CameraControlProperty.Exposure, out result, out res, out _, out STEP, out __);
+            Int32 maximum;
+            int minimum;
+            cam.GetCameraPropertyRange(CameraControlProperty.Exposure, out minimum, out maximum, out _, out STEP, out __);
             // Both bounds are converted from log2 units to seconds, e.g. -13..-1 gives about
             // 0.000122..0.5 s.
-            left = Math.Pow(2, result); right = Math.Pow(2, res);
+            left = Math.Pow(2, minimum); right = Math.Pow(2, maximum);
         }
 
         private volatile System.Drawing.Bitmap currentBMP = null;

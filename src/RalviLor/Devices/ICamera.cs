@@ -24,7 +24,7 @@ namespace RalviLor.Devices
             Height = bitmap.Height;
             Width = bitmap.Width;
             // Every pixel becomes a single 0-255 value, whatever the bitmap's colour depth.
-            Pixels = BitmapToByteArray(bitmap);
+            Pixels = BitmapToGreyValues(bitmap);
         }
 
         public ushort GetPixel(int x, int y)
@@ -38,7 +38,7 @@ namespace RalviLor.Devices
             return Pixels[y*Width + x];
         }
 
-        private static ushort[] BitmapToByteArray(Bitmap bitmap)
+        private static ushort[] BitmapToGreyValues(Bitmap bitmap)
         {
             BitmapData bmpdata = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height),
                 ImageLockMode.ReadOnly,

@@ -101,16 +101,16 @@ namespace RalviLor.Display
       // control's thread.
       if (plot.InvokeRequired)
       {
-        plot.Invoke(new MethodInvoker(() => { AddPointToPlot1((sample - plotStart).TotalSeconds, xError, yError); }));
+        plot.Invoke(new MethodInvoker(() => { AddPointToPlot((sample - plotStart).TotalSeconds, xError, yError); }));
       }
       else
       {
-        AddPointToPlot1((sample - plotStart).TotalSeconds, xError, yError);
+        AddPointToPlot((sample - plotStart).TotalSeconds, xError, yError);
       }
     }
 
 
-    private void AddPointToPlot1(double sample, double xError, double yError)
+    private void AddPointToPlot(double sample, double xError, double yError)
     {
       xErrorSeries.Points.Add(new DataPoint(sample, xError));
       yErrorSeries.Points.Add(new DataPoint(sample, yError));

@@ -560,25 +560,25 @@ namespace RalviLor.Display
                 // Scale is screen pixels per data unit, so 15 / scale is 15 screen pixels
                 // expressed in image pixels. The bar ends 15 screen pixels from the right edge and
                 // from the maximum-y edge, and is 120 screen pixels long.
-                double pixelTo15sX = xMax - 15 / scale;
-                double pixelTo15sY = yMax - 15 / scale;
-                double fifteenArcSec = 120;
+                double barEndX = xMax - 15 / scale;
+                double barEndY = yMax - 15 / scale;
+                double barLength = 120;
                 // The label is ArcSecPerPixel * 120 / scale. With 0.5 arcsec per pixel and a scale
                 // of 2, it reads 30.0".
-                double fifteenPixels = ArcSecPerPixel * fifteenArcSec / scale;
+                double barArcSec = ArcSecPerPixel * barLength / scale;
                 // The annotations exist only after the first Annotate call, and each new frame
                 // replaces them.
                 if (scaleAnnotation != null)
                 {
-                    scaleAnnotation.Points[0] = new DataPoint(pixelTo15sX - fifteenArcSec / scale, pixelTo15sY);
-                    scaleAnnotation.Points[1] = new DataPoint(pixelTo15sX, pixelTo15sY);
+                    scaleAnnotation.Points[0] = new DataPoint(barEndX - barLength / scale, barEndY);
+                    scaleAnnotation.Points[1] = new DataPoint(barEndX, barEndY);
                 }
                 if (scaleTextAnnotation != null)
                 {
                     scaleTextAnnotation.TextHorizontalAlignment = HorizontalAlignment.Left;
                     scaleTextAnnotation.TextVerticalAlignment = VerticalAlignment.Bottom;
-                    scaleTextAnnotation.Text = fifteenPixels.ToString("F1") + "\"";
-                    scaleTextAnnotation.TextPosition = new DataPoint(pixelTo15sX - fifteenArcSec / scale, pixelTo15sY);
+                    scaleTextAnnotation.Text = barArcSec.ToString("F1") + "\"";
+                    scaleTextAnnotation.TextPosition = new DataPoint(barEndX - barLength / scale, barEndY);
                 }
             }
         }
@@ -694,16 +694,16 @@ namespace RalviLor.Display
             plot.Model.Annotations.Add(polygonSlit);
 
             #region Tracking Box
-            PolygonAnnotation polygvalneNixingBox = new PolygonAnnotation();
-            polygvalneNixingBox.Layer = AnnotationLayer.AboveSeries;
-            polygvalneNixingBox.StrokeThickness = 1;
-            polygvalneNixingBox.Stroke = OxyColor.FromRgb(255, 0, 0);
-            polygvalneNixingBox.LineStyle = LineStyle.Solid;
-            polygvalneNixingBox.Fill = OxyColors.Transparent;
-            polygvalneNixingBox.Points.Add(new DataPoint(slit.xCenterCoordinate - slit.trackingBoxWidth / 2.0, slit.yCenterCoordinate - slit.trackingBoxHeight / 2.0));
-            polygvalneNixingBox.Points.Add(new DataPoint(slit.xCenterCoordinate + slit.trackingBoxWidth / 2.0, slit.yCenterCoordinate - slit.trackingBoxHeight / 2.0));
-            polygvalneNixingBox.Points.Add(new DataPoint(slit.xCenterCoordinate + slit.trackingBoxWidth / 2.0, slit.yCenterCoordinate + slit.trackingBoxHeight / 2.0));
-            polygvalneNixingBox.Points.Add(new DataPoint(slit.xCenterCoordinate - slit.trackingBoxWidth / 2.0, slit.yCenterCoordinate + slit.trackingBoxHeight / 2.0));
+            PolygonAnnotation polygonTrackingBox = new PolygonAnnotation();
+            polygonTrackingBox.Layer = AnnotationLayer.AboveSeries;
+            polygonTrackingBox.StrokeThickness = 1;
+            polygonTrackingBox.Stroke = OxyColor.FromRgb(255, 0, 0);
+            polygonTrackingBox.LineStyle = LineStyle.Solid;
+            polygonTrackingBox.Fill = OxyColors.Transparent;
+            polygonTrackingBox.Points.Add(new DataPoint(slit.xCenterCoordinate - slit.trackingBoxWidth / 2.0, slit.yCenterCoordinate - slit.trackingBoxHeight / 2.0));
+            polygonTrackingBox.Points.Add(new DataPoint(slit.xCenterCoordinate + slit.trackingBoxWidth / 2.0, slit.yCenterCoordinate - slit.trackingBoxHeight / 2.0));
+            polygonTrackingBox.Points.Add(new DataPoint(slit.xCenterCoordinate + slit.trackingBoxWidth / 2.0, slit.yCenterCoordinate + slit.trackingBoxHeight / 2.0));
+            polygonTrackingBox.Points.Add(new DataPoint(slit.xCenterCoordinate - slit.trackingBoxWidth / 2.0, slit.yCenterCoordinate + slit.trackingBoxHeight / 2.0));
 
             RectangleAnnotation ra = new RectangleAnnotation();
             ra.Layer = AnnotationLayer.AboveSeries;

@@ -589,12 +589,12 @@ namespace RalviLor.Tools
             int[] _sources = _foundSources.ToArray();
 
             int[] _count = new int[_sources.Length];
-            double[] _exposureTime = new double[_sources.Length];
+            double[] _totalCounts = new double[_sources.Length];
             double[] _maxCount = new double[_sources.Length];
 
             double[] _sumX = new double[_sources.Length];
             double[] _sumY = new double[_sources.Length];
-            double[] _pixelCount = new double[_sources.Length];
+            double[] _radius = new double[_sources.Length];
 
             for (int i = 0; i < _imgOut.Length; i++)
             {
@@ -612,7 +612,7 @@ namespace RalviLor.Tools
                         _count[starIndex]++;
                         // Intensities are normalised by saturationLimit, so totalCounts is in
                         // units of the saturation level rather than raw pixel values.
-                        _exposureTime[starIndex] += (double)imagePixels[i] / saturationLimit;
+                        _totalCounts[starIndex] += (double)imagePixels[i] / saturationLimit;
                         _sumX[starIndex] += (double)(xPos) * (double)(imagePixels[i]) / saturationLimit;
                         _sumY[starIndex] += (double)(yPos) * (double)(imagePixels[i]) / saturationLimit;
                     }
@@ -627,17 +627,17 @@ namespace RalviLor.Tools
             {
                 // Intensity-weighted centroid; if every pixel of a blob is saturated the sum is 0
                 // and this divides by zero, giving NaN.
-                _sumX[i] = _sumX[i] / _exposureTime[i];
-                _sumY[i] = _sumY[i] / _exposureTime[i];
+                _sumX[i] = _sumX[i] / _totalCounts[i];
+                _sumY[i] = _sumY[i] / _totalCounts[i];
 
                 // Treats the pixel count as a disc area and derives a radius-like size from it;
                 // e.g. 100 pixels gives 4/pi*10, about 12.7.
-                _pixelCount[i] = 4 / Math.PI * Math.Sqrt(_count[i]);
+                _radius[i] = 4 / Math.PI * Math.Sqrt(_count[i]);
 
                 // Strictly greater than, so a blob with exactly the minimum count is dropped.
                 if (_count[i] > minimumPixelCountPerValidStar)
                 {
-                    result.Add(new StarEntry(_sumX[i], _sumY[i], _count[i], _pixelCount[i], _exposureTime[i], _maxCount[i]));
+                    result.Add(new StarEntry(_sumX[i], _sumY[i], _count[i], _radius[i], _totalCounts[i], _maxCount[i]));
                 }
             }
             Console.WriteLine("Found stars: " + result.Count().ToString());
