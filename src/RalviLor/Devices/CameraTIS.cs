@@ -78,8 +78,8 @@ namespace RalviLor.Devices
             if (dim.Available(VCDIDs.VCDID_Exposure))
             {
                 // The device range is in 1/10000 s, so it is divided by 10000 to give seconds.
-                maxexposure = dim.RangeMax(VCDIDs.VCDID_Exposure) / ((double)10000);
-                minexposure = dim.RangeMin(VCDIDs.VCDID_Exposure) / ((double)10000);
+                maxexposure = dim.RangeMax(VCDIDs.VCDID_Exposure) / 10000.0;
+                minexposure = dim.RangeMin(VCDIDs.VCDID_Exposure) / 10000.0;
             }
 
             Logger.WriteLine(@"Camera/TIS", @"Exposure time range: " + MinExposure.ToString() + @" to " + MaxExposure.ToString() + @" seconds");
@@ -117,7 +117,7 @@ namespace RalviLor.Devices
         public void Configure()
         {
             ic.LiveStop();
-            DialogResult result = ic.ShowDeviceSettingsDialog();
+            ic.ShowDeviceSettingsDialog();
             ic.LiveStart();
         }
 
@@ -270,15 +270,12 @@ namespace RalviLor.Devices
                 if (prop != null)
                 {
                     // The absolute value property holds seconds, as the setter writes them.
-                    return (double)prop.Value;
+                    return prop.Value;
                 }
-                else return (double)0;
+                else return 0;
             }
             set
             {
-                VCDAbsoluteValueProperty exposurevalue = (VCDAbsoluteValueProperty)ic.VCDPropertyItems.FindInterface(VCDIDs.VCDID_Exposure + @":" + VCDIDs.VCDElement_Value + @":" + VCDIDs.VCDInterface_AbsoluteValue);
-                VCDSwitchProperty exposureSwitch = (VCDSwitchProperty)ic.VCDPropertyItems.FindInterface(VCDIDs.VCDID_Exposure + @":" + VCDIDs.VCDElement_Auto + @":" + VCDIDs.VCDInterface_Switch);
-
                 VCDAbsoluteValueProperty vcdProperty = (VCDAbsoluteValueProperty)ic.VCDPropertyItems.FindInterface(VCDIDs.VCDID_Exposure + @":" + VCDIDs.VCDElement_Value + @":" + VCDIDs.VCDInterface_AbsoluteValue);
                 VCDSwitchProperty vcdautoProperty = (VCDSwitchProperty)ic.VCDPropertyItems.FindInterface(VCDIDs.VCDID_Exposure + @":" + VCDIDs.VCDElement_Auto + @":" + VCDIDs.VCDInterface_Switch);
 

@@ -48,8 +48,6 @@ namespace RalviLor.Devices
             var numbytes = bmpdata.Stride * bitmap.Height;
             var bytedata = new byte[numbytes];
             int stride = bmpdata.Stride;
-            PixelFormat fmt = bitmap.PixelFormat;
-            ColorPalette pal = bitmap.Palette;
 
             // Bytes per pixel. Formats below 8 bits per pixel give 0 here, and the later division
             // by att would throw.

@@ -85,8 +85,7 @@ namespace RalviLor.Devices
             }
             else
             {
-                string state = SaveCameraConfigToString();
-                return state;
+                return SaveCameraConfigToString();
             }
         }
 
@@ -348,10 +347,6 @@ namespace RalviLor.Devices
             // Set the exposure time by absolute value.
             if (isConnected)
             {
-                // Both the value and the auto-switch interfaces are looked up twice; only
-                // valueProp and exposureAuto are used afterward.
-                VCDAbsoluteValueProperty vcdProp = (VCDAbsoluteValueProperty)ic.VCDPropertyItems.FindInterface(VCDIDs.VCDID_Exposure + ":" + VCDIDs.VCDElement_Value + ":" + VCDIDs.VCDInterface_AbsoluteValue);
-                VCDSwitchProperty vcpSwitchProp = (VCDSwitchProperty)ic.VCDPropertyItems.FindInterface(VCDIDs.VCDID_Exposure + ":" + VCDIDs.VCDElement_Auto + ":" + VCDIDs.VCDInterface_Switch);
                 VCDAbsoluteValueProperty valueProp = (VCDAbsoluteValueProperty)ic.VCDPropertyItems.FindInterface(VCDIDs.VCDID_Exposure + ":" + VCDIDs.VCDElement_Value + ":" + VCDIDs.VCDInterface_AbsoluteValue);
                 VCDSwitchProperty exposureAuto = (VCDSwitchProperty)ic.VCDPropertyItems.FindInterface(VCDIDs.VCDID_Exposure + ":" + VCDIDs.VCDElement_Auto + ":" + VCDIDs.VCDInterface_Switch);
                 // Automatic exposure must be off, or the device would overwrite the value written
@@ -384,8 +379,7 @@ namespace RalviLor.Devices
 
                 if (valueProp != null)
                 {
-                    double exp = valueProp.Value;
-                    return exp;
+                    return valueProp.Value;
                 }
             }
             // Returns 0 when disconnected or when the device has no absolute exposure interface.
@@ -484,7 +478,7 @@ namespace RalviLor.Devices
 
             // Only faults are handled; they are logged and the busy flag is cleared so the next
             // exposure can start.
-            var _recoverFromExposeFailure = Task.Factory.StartNew(exposeSnap).ContinueWith(exp =>
+            Task.Factory.StartNew(exposeSnap).ContinueWith(exp =>
             {
                 exp.Exception.Flatten().Handle(ex =>
                 {
@@ -565,11 +559,11 @@ namespace RalviLor.Devices
             int height = buf.Size.Height;
             // precondition: sink uses RGB24
             // conversion to 16bit Y
-            for (int m = (int)(height - 1); m >= 0; m--)
+            for (int row = height - 1; row >= 0; row--)
             {
-                for (int l = 0; l < (int)width; l++)
+                for (int col = 0; col < width; col++)
                 {
-                    int t = (int)(m * width + l);
+                    int t = row * width + col;
                     // The sum of three bytes is at most 765, which fits in a ushort before the
                     // division.
                     pixels[t] = (ushort)(*ptl++ + *ptl++ + *ptl++); //convert to 16 bit 
@@ -606,15 +600,12 @@ namespace RalviLor.Devices
             // Rows are padded to the stride so each source row lands at the start of a bitmap row.
             byte[] bitmapbyteArray = new byte[stride * bitmapHeight];
 
-            byte currentByte = new byte();
             //Fill the new bitmap format with the byte array byte by byte
             for (int j = 0; j < bitmapHeight; j++)
             {
                 for (int i = 0; i < bitmapWidth; i++)
                 {
-                    currentByte = byteArray[j * bitmapWidth + i];
-
-                    bitmapbyteArray[j * stride + i] = currentByte;
+                    bitmapbyteArray[j * stride + i] = byteArray[j * bitmapWidth + i];
                 }
             }
 

@@ -253,8 +253,6 @@ namespace RalviLor.Devices
 			// Do the transform
 			novas.TransformCat(TransformationOption3.ChangeEquatorAndEquinoxAndEpoch, julianDateTerToTB , refSys, 2000.0f, "test", ref j2000Sys);
 
-			var novas2 = new NOVAS31();
-
 			
 			// The output is at epoch 2000.0. NOVAS reads date values below 10000 as Julian years,
 			// not Julian dates.
