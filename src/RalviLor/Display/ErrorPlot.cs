@@ -156,8 +156,8 @@ namespace RalviLor.Display
       var maxTime = plot.Model.Axes[2].ActualMaximum;
 
       // Bounds are exclusive, so a point exactly on a window edge takes no part in scaling or RMS.
-      var xList = xErrorSeries.Points.Where(a => a.X > minTime && a.X < maxTime).ToList().Select(a => a.Y).ToList();
-      var yList = yErrorSeries.Points.Where(a => a.X > minTime && a.X < maxTime).ToList().Select(a => a.Y).ToList();
+      var xList = xErrorSeries.Points.Where(a => a.X > minTime && a.X < maxTime).Select(a => a.Y).ToList();
+      var yList = yErrorSeries.Points.Where(a => a.X > minTime && a.X < maxTime).Select(a => a.Y).ToList();
 
       // If only one list is empty, Max and Min below throw, so this guard covers only the case
       // with both empty.

@@ -226,7 +226,7 @@ namespace RalviLor.Display
         {
             // Converts DPI to the pixels-per-metre unit the header uses. At 96 dpi this is 96 /
             // 0.0254 = 3779.
-            uint dotsPerMeter = (uint)((double)dpi / 0.0254);
+            uint dotsPerMeter = (uint)(dpi / 0.0254);
             w.Write(40u); // BITMAPINFOHEADER.biSize, Specifies the number of bytes required by the structure. 
             w.Write((uint)width); // BITMAPINFOHEADER.biWidth, Specifies the width of the bitmap, in pixels.
             w.Write((uint)height); // BITMAPINFOHEADER.biHeight, Specifies the height of the bitmap, in pixels.
@@ -605,7 +605,6 @@ namespace RalviLor.Display
         {
             if (image == null)
                 return;
-            OxyImage picture = image;
 
             // The axes and annotations are changed under the model's lock, so a render or mouse
             // event on the UI thread never sees them half changed.
@@ -616,8 +615,8 @@ namespace RalviLor.Display
                 if (!plot.Model.Annotations.OfType<ImageAnnotation>().Any())
                     plot.Model.ResetAllAxes();
 
-                double imgRatio = (double)image.Width / (double)image.Height;
-                double frameRatio = (double)plot.Size.Width / (double)plot.Size.Height;
+                double imgRatio = (double)image.Width / image.Height;
+                double frameRatio = (double)plot.Size.Width / plot.Size.Height;
 
 
                 if (frameRatio > imgRatio)
@@ -626,12 +625,12 @@ namespace RalviLor.Display
                     // and x is widened to fill the panel, plus 10 units each side (10 / frameRatio for
                     // y, so the scales can stay equal). For a 640 x 480 image in a panel with ratio 2,
                     // x spans 320 ± 490, which is -170 to 810.
-                    plot.Model.Axes[0].AbsoluteMinimum = picture.Width / 2.0 - picture.Height * frameRatio / 2 - 10;
-                    plot.Model.Axes[0].AbsoluteMaximum = picture.Width / 2.0 + picture.Height * frameRatio / 2 + 10;
+                    plot.Model.Axes[0].AbsoluteMinimum = image.Width / 2.0 - image.Height * frameRatio / 2 - 10;
+                    plot.Model.Axes[0].AbsoluteMaximum = image.Width / 2.0 + image.Height * frameRatio / 2 + 10;
                     plot.Model.Axes[1].AbsoluteMinimum = -10 / frameRatio;
-                    plot.Model.Axes[1].AbsoluteMaximum = picture.Height + 10 / frameRatio;
+                    plot.Model.Axes[1].AbsoluteMaximum = image.Height + 10 / frameRatio;
                     plot.Model.Axes[1].Minimum = 0;
-                    plot.Model.Axes[1].Maximum = picture.Height;
+                    plot.Model.Axes[1].Maximum = image.Height;
                 }
                 else
                 {
@@ -639,11 +638,11 @@ namespace RalviLor.Display
                     // plus 10 units each side, and y is centred and widened to fill the panel, plus
                     // 10 / frameRatio each side.
                     plot.Model.Axes[0].AbsoluteMinimum = -10;
-                    plot.Model.Axes[0].AbsoluteMaximum = picture.Width + 10;
+                    plot.Model.Axes[0].AbsoluteMaximum = image.Width + 10;
                     plot.Model.Axes[0].Minimum = -10;
-                    plot.Model.Axes[0].Maximum = picture.Width + 10;
-                    plot.Model.Axes[1].AbsoluteMinimum = picture.Height / 2.0 - picture.Width / frameRatio / 2 - 10 / frameRatio;
-                    plot.Model.Axes[1].AbsoluteMaximum = picture.Height / 2.0 + picture.Width / frameRatio / 2 + 10 / frameRatio;
+                    plot.Model.Axes[0].Maximum = image.Width + 10;
+                    plot.Model.Axes[1].AbsoluteMinimum = image.Height / 2.0 - image.Width / frameRatio / 2 - 10 / frameRatio;
+                    plot.Model.Axes[1].AbsoluteMaximum = image.Height / 2.0 + image.Width / frameRatio / 2 + 10 / frameRatio;
                 }
                 Annotate(image);
             }
@@ -710,18 +709,10 @@ namespace RalviLor.Display
             ra.StrokeThickness = 1;
             ra.Stroke = OxyColor.FromRgb(255, 0, 0);
             ra.Fill = OxyColors.Transparent;
-            ra.MinimumX = Math.Round(slit.xCenterCoordinate) == slit.xCenterCoordinate
-                ? slit.xCenterCoordinate - (slit.trackingBoxWidth / 2.0)
-                : slit.xCenterCoordinate - (slit.trackingBoxWidth / 2.0);
-            ra.MinimumY = Math.Round(slit.yCenterCoordinate) == slit.yCenterCoordinate
-                ? slit.yCenterCoordinate - (slit.trackingBoxHeight / 2.0)
-                : slit.yCenterCoordinate - (slit.trackingBoxHeight / 2.0);
-            ra.MaximumX = Math.Round(slit.xCenterCoordinate) == slit.xCenterCoordinate
-                ? slit.xCenterCoordinate + (slit.trackingBoxWidth / 2.0)
-                : slit.xCenterCoordinate + (slit.trackingBoxWidth / 2.0);
-            ra.MaximumY = Math.Round(slit.yCenterCoordinate) == slit.yCenterCoordinate
-                ? slit.yCenterCoordinate + (slit.trackingBoxHeight / 2.0)
-                : slit.yCenterCoordinate + (slit.trackingBoxHeight / 2.0);
+            ra.MinimumX = slit.xCenterCoordinate - (slit.trackingBoxWidth / 2.0);
+            ra.MinimumY = slit.yCenterCoordinate - (slit.trackingBoxHeight / 2.0);
+            ra.MaximumX = slit.xCenterCoordinate + (slit.trackingBoxWidth / 2.0);
+            ra.MaximumY = slit.yCenterCoordinate + (slit.trackingBoxHeight / 2.0);
             plot.Model.Annotations.Add(ra);
             #endregion
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Drawing.Drawing2D;
 using System.Drawing;
 using System.Drawing.Imaging;
 
@@ -116,7 +115,7 @@ namespace RalviLor.Tools
                     {
                         // Reads only the first byte of each 24-bit pixel, so colour images
                         // contribute one channel; values stay within 0..255.
-                        int val = (int)row[x * PixelSize];
+                        int val = row[x * PixelSize];
                         imagePixels[(y * originalBitmap.Size.Width) + x] = val;
                     }
                 }
@@ -423,9 +422,9 @@ namespace RalviLor.Tools
                 {
                     double y1 = histogram[i];
                     double y2 = histogram[i + 1];
-                    double x1 = (double)(i);
-                    double x2 = (double)(i + 1);
-                    double y0 = (double)criticalCountAtTolerance;
+                    double x1 = i;
+                    double x2 = i + 1;
+                    double y0 = criticalCountAtTolerance;
                     if (y1 == y2)
                     {
                         break;
@@ -454,7 +453,7 @@ namespace RalviLor.Tools
 
             // Threshold is the upper edge of the peak bucket plus tolerance widths, scaled back to
             // pixel values; e.g. maxBucket=50, FWHM=4, tolerance=2 gives (51+8)*10=590.
-            double pixelValue = (((double)(maxBucket + 1)) + FWHM * tolerance) * gridSize;
+            double pixelValue = (maxBucket + 1 + FWHM * tolerance) * gridSize;
 
             return (int)pixelValue;
         }
@@ -600,7 +599,7 @@ namespace RalviLor.Tools
             {
                 if (_imgOut[i] != 0)
                 {
-                    int yPos = (int)Math.Floor((double)i / (double)size.x);
+                    int yPos = (int)Math.Floor((double)i / size.x);
                     int xPos = i - (yPos * size.x);
                     int starIndex = _foundSources.IndexOf(_imgOut[i]);
 
@@ -613,8 +612,8 @@ namespace RalviLor.Tools
                         // Intensities are normalised by saturationLimit, so totalCounts is in
                         // units of the saturation level rather than raw pixel values.
                         _totalCounts[starIndex] += (double)imagePixels[i] / saturationLimit;
-                        _sumX[starIndex] += (double)(xPos) * (double)(imagePixels[i]) / saturationLimit;
-                        _sumY[starIndex] += (double)(yPos) * (double)(imagePixels[i]) / saturationLimit;
+                        _sumX[starIndex] += (double)xPos * imagePixels[i] / saturationLimit;
+                        _sumY[starIndex] += (double)yPos * imagePixels[i] / saturationLimit;
                     }
 
                     if (imagePixels[i] > _maxCount[starIndex]) _maxCount[starIndex] = imagePixels[i];
